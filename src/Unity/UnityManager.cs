@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics.Tracing;
+using System.Linq;
+using IXVEVO.Displays.Display.Toast;
+using IXVEVO.Displays.Display.VCPManager;
+using IXVEVO.Displays.Log;
+using IXVEVO.Displays.Utilities;
+using IXVEVO.Landarex.Host.Agent.Communication;
+using IXVEVO.Landarex.Host.Agent.DisplayManager;
+using IXVEVO.Landarex.Host.Agent.Properties;
+using IXVEVO.Landarex.Host.Agent.Scheduler;
+using Unity;
+using Unity.Lifetime;
+
+namespace IXVEVO.Landarex.Host.Agent.Unity
+{
+    /// <summary>
+    /// Static service locator; the container is built once in the static constructor on first
+    /// access, so the logger and registry are read before any other member is used.
+    /// </summary>
+    public static class UnityManager
+    {
+        private static readonly IUnityContainer UnityContainer;
+
+        static UnityManager()
+        {
+            UnityContainer = new UnityContainer();
+            EventLevel logLevel = EventLevel.Verbose;
+            bool isLoglevelSet = false;
+            // Log level defaults to Verbose. If the LogLevel value exists, isLoglevelSet becomes
+            // true even when the value is empty or fails to parse; a failed TryParse leaves
+            // logLevel at default(EventLevel), which is LogAlways, not Verbose.
+            if(RegistryHandler.CheckKeyNameExistance("DisplayService","LogLevel", @"SOFTWARE\IXVEVO"))
+            {
+                isLoglevelSet = true;
+                var loglevelRegValue = RegistryHandler.ReadBaseKey("LogLevel", @"SOFTWARE\IXVEVO" + @"\" + "DisplayService");
+                if(!string.IsNullOrEmpty(loglevelRegValue))
+                {                    
+                    Enum.TryParse(loglevelRegValue, out logLevel);
+                }
+            }
+            ILogger loggerInstance = new NLogFileLogger($"{Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}\\IXVEVO\\IXVEVO Display Service", Settings.Default.fileName, logLevel, isLoglevelSet, "");
+            UnityContainer.RegisterInstance(loggerInstance);
+            // Types with ContainerControlledLifetimeManager are singletons, so each *Instance
+            // property returns the same object. VcpHandler, ISchedulerHandler and IToastHandler
+            // are registered without it and give a new object on every resolve, so handlers
+            // subscribed on one SchedulerHandlerInstance are not on the next.
+            UnityContainer.RegisterType<DllLoader>(new ContainerControlledLifetimeManager());
+            UnityContainer.RegisterType<VcpHandler>();
+            UnityContainer.RegisterType<DisplayChangeWatcher>(new ContainerControlledLifetimeManager());
+            UnityContainer.RegisterType<ISchedulerHandler, SchedulerHandler>();
+            UnityContainer.RegisterType<IToastHandler, ToastHandler>();
+            UnityContainer.RegisterType<ServerConnectionHandler>(new ContainerControlledLifetimeManager());
+            UnityContainer.RegisterType<EdidReader>(new ContainerControlledLifetimeManager());
+            UnityContainer.RegisterType<CommandHandler>(new ContainerControlledLifetimeManager());
+            UnityContainer.RegisterType<DisplayModelMaker>(new ContainerControlledLifetimeManager());
+        }
+
+        public static ILogger LoggerInstance => UnityContainer.Resolve<ILogger>();
+        public static EdidReader EdidReaderInstance => UnityContainer.Resolve<EdidReader>();
+
+        public static DllLoader DllLoaderInstance => UnityContainer.Resolve<DllLoader>();
+
+        internal static ServerConnectionHandler ServerConnectionHandlerInstance => UnityContainer.Resolve<ServerConnectionHandler>();
+
+        internal static CommandHandler CommandHandlerInstance => UnityContainer.Resolve<CommandHandler>();
+
+        internal static DisplayModelMaker DisplayModelMakerInstance => UnityContainer.Resolve<DisplayModelMaker>();
+
+        internal static DisplayChangeWatcher DisplayChangeWatcherInstance => UnityContainer.Resolve<DisplayChangeWatcher>();
+        public static ISchedulerHandler SchedulerHandlerInstance => UnityContainer.Resolve<ISchedulerHandler>();
+        public static IToastHandler ToastHandlerInstance => UnityContainer.Resolve<IToastHandler>();
+
+        public static VcpHandler VcpHandlerInstance => UnityContainer.Resolve<VcpHandler>();
+
+        /// <summary>
+        /// Clears the cached singletons so the next resolve builds new instances; registrations
+        /// themselves stay.
+        /// </summary>
+        private static void CleanUpUnity()
+        {
+            foreach (var registration in UnityContainer.Registrations.Where(r => r.LifetimeManager.GetType() ==
+                                                                                 typeof(ContainerControlledLifetimeManager)))
+            {
+                registration.LifetimeManager.RemoveValue();
+            }
+        }
+    }
+}
