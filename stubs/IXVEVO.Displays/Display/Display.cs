@@ -1,4 +1,5 @@
 // Replaces the display models and the DDC/CI monitor access of the maker's IXVEVO.Displays library.
+// ScreenObject (Windows Forms screens) and ToastHandler (Windows toasts) are host stand-ins.
 using System;
 using System.Drawing;
 using System.Reflection;

@@ -30,7 +30,7 @@ namespace IXVEVO.Displays.Utilities
         {
             using (var key = Registry.LocalMachine.OpenSubKey(Fixup(basePath + @"\" + subKeyName)))
             {
-                return key != null && !string.IsNullOrEmpty(subKeyName);
+                return key != null;
             }
         }
 
