@@ -284,7 +284,7 @@ public class JobTests
     public void Job16_StarterTask_IsDeleted()
     {
         var starter = new TaskService().NewTask();
-        starter.Actions.Add(new ExecAction("IXVEVO.Landarex.Host.Agent.exe"));
+        starter.Actions.Add(new ExecAction("IXVEVO.Landarex.Host.Agent.exe", string.Empty));
         new TaskService().RootFolder.RegisterTaskDefinition("DisplayInitialServiceTask", starter);
 
         Assert.True(UnityManager.SchedulerHandlerInstance.DeleteSchedulerWithName("DisplayInitialServiceTask"));

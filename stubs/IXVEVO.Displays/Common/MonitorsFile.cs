@@ -6,8 +6,6 @@
 // test can plug or unplug a monitor by editing it.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -16,44 +14,20 @@ using System.Xml.Linq;
 
 namespace IXVEVO.Displays.Common.Interop
 {
-    /// <summary>
-    /// Loads the monitors file and keeps the current list of attached monitors.
-    /// </summary>
     public static class MonitorsFile
     {
-        /// <summary>Environment variable that names the monitors file.</summary>
+        /// <summary>Environment variable that names another monitors file.</summary>
         public const string EnvironmentVariable = "IXVEVO_MONITORS";
 
-        /// <summary>Interface class GUID of monitors, the last part of a monitor device ID.</summary>
-        public const string MonitorInterfaceGuid = "{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}";
-
         private static readonly object Sync = new object();
-        private static IReadOnlyList<MonitorEntry> current = new ReadOnlyCollection<MonitorEntry>(new List<MonitorEntry>());
-        private static string loadedPath;
-        private static DateTime loadedWriteTime;
-        private static long loadedLength = -1;
+        private static IReadOnlyList<MonitorEntry> current = new List<MonitorEntry>();
+        private static string loaded;
+
+        public static string FilePath => Environment.GetEnvironmentVariable(EnvironmentVariable) ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "monitors.xml");
 
         /// <summary>
-        /// Path of the monitors file: IXVEVO_MONITORS when set, else monitors.xml in the program's folder.
-        /// </summary>
-        public static string FilePath
-        {
-            get
-            {
-                var fromEnvironment = Environment.GetEnvironmentVariable(EnvironmentVariable);
-                if (!string.IsNullOrWhiteSpace(fromEnvironment))
-                {
-                    return fromEnvironment;
-                }
-                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "monitors.xml");
-            }
-        }
-
-        /// <summary>
-        /// The monitors attached now, in file order. The file is read again when its path, last
-        /// write time or length changed. A missing file means no monitors. A file that cannot be
-        /// parsed (for example while a test is rewriting it) keeps the previous list and is retried
-        /// on the next call.
+        /// The monitors attached now, in file order; none when the file is missing. A file that
+        /// cannot be read (while it is being rewritten) keeps the last list.
         /// </summary>
         public static IReadOnlyList<MonitorEntry> Monitors
         {
@@ -61,272 +35,87 @@ namespace IXVEVO.Displays.Common.Interop
             {
                 lock (Sync)
                 {
-                    var path = FilePath;
-                    var info = new FileInfo(path);
-                    if (!info.Exists)
+                    var file = new FileInfo(FilePath);
+                    var version = file.FullName + (file.Exists ? file.LastWriteTimeUtc.Ticks + ":" + file.Length : ":missing");
+                    if (version != loaded)
                     {
-                        if (loadedPath != path || loadedLength != -1)
+                        try
                         {
-                            current = new ReadOnlyCollection<MonitorEntry>(new List<MonitorEntry>());
-                            loadedPath = path;
-                            loadedWriteTime = default(DateTime);
-                            loadedLength = -1;
+                            current = file.Exists ? XDocument.Load(file.FullName).Root.Elements("monitor").Select(element => new MonitorEntry(element)).ToList() : new List<MonitorEntry>();
+                            loaded = version;
                         }
-                        return current;
+                        catch (Exception ex) when (ex is IOException || ex is XmlException)
+                        {
+                        }
                     }
 
-                    var writeTime = info.LastWriteTimeUtc;
-                    var length = info.Length;
-                    if (path == loadedPath && writeTime == loadedWriteTime && length == loadedLength)
-                    {
-                        return current;
-                    }
-
-                    try
-                    {
-                        current = Load(path);
-                        loadedPath = path;
-                        loadedWriteTime = writeTime;
-                        loadedLength = length;
-                    }
-                    catch (Exception ex) when (ex is IOException || ex is XmlException || ex is FormatException || ex is UnauthorizedAccessException)
-                    {
-                        Trace.TraceError("Monitors file " + path + " could not be read: " + ex.Message);
-                    }
                     return current;
                 }
             }
         }
-
-        /// <summary>
-        /// Parses a monitors file. Attributes adapter, pnpId and instance are required; codes and
-        /// pages are hexadecimal, values and maxima decimal unless written with a 0x prefix.
-        /// A monitor whose uid repeats an earlier one is skipped.
-        /// </summary>
-        public static IReadOnlyList<MonitorEntry> Load(string path)
-        {
-            XDocument document;
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            {
-                document = XDocument.Load(stream);
-            }
-
-            var monitors = new List<MonitorEntry>();
-            if (document.Root == null)
-            {
-                return new ReadOnlyCollection<MonitorEntry>(monitors);
-            }
-
-            foreach (var element in document.Root.Elements("monitor"))
-            {
-                var entry = ParseMonitor(element);
-                if (monitors.Any(m => string.Equals(m.Uid, entry.Uid, StringComparison.OrdinalIgnoreCase)))
-                {
-                    Trace.TraceWarning("Monitors file " + path + ": uid " + entry.Uid + " repeats, skipped.");
-                    continue;
-                }
-                monitors.Add(entry);
-            }
-            return new ReadOnlyCollection<MonitorEntry>(monitors);
-        }
-
-        private static MonitorEntry ParseMonitor(XElement element)
-        {
-            var adapter = Required(element, "adapter");
-            var pnpId = Required(element, "pnpId");
-            var instance = Required(element, "instance");
-            var instanceParts = instance.Split('&');
-            var uid = (string)element.Attribute("uid");
-            if (string.IsNullOrEmpty(uid))
-            {
-                uid = instanceParts.Length >= 4 ? instanceParts[3] : instance;
-            }
-
-            var vcpValues = element.Elements("vcp").Select(v => new MonitorVcpValue(
-                ParseHexByte(Required(v, "code")),
-                v.Attribute("page") == null ? (byte)0 : ParseHexByte((string)v.Attribute("page")),
-                ParseNumber((string)v.Attribute("value")),
-                v.Attribute("max") == null ? (uint?)null : ParseNumber((string)v.Attribute("max")))).ToList();
-
-            var textValues = element.Elements("text").Select(t => new MonitorTextValue(
-                ParseHexByte(Required(t, "code")),
-                (string)t.Attribute("value") ?? t.Value)).ToList();
-
-            var ddcText = (string)element.Attribute("ddc");
-            bool ddc = true;
-            if (!string.IsNullOrEmpty(ddcText) && !bool.TryParse(ddcText.Trim(), out ddc))
-            {
-                throw new FormatException("ddc must be true or false: " + ddcText);
-            }
-
-            var outputText = (string)element.Attribute("outputTechnology");
-            return new MonitorEntry
-            {
-                AdapterName = adapter,
-                AdapterString = (string)element.Attribute("adapterString") ?? string.Empty,
-                PnpId = pnpId,
-                Instance = instance,
-                Uid = uid,
-                DeviceId = @"\\?\DISPLAY#" + pnpId + "#" + instance + "#" + MonitorInterfaceGuid,
-                WmiInstanceName = @"DISPLAY\" + pnpId + @"\" + instance + "_0",
-                DeviceString = (string)element.Attribute("deviceString") ?? string.Empty,
-                FriendlyName = (string)element.Attribute("friendlyName") ?? string.Empty,
-                OutputTechnology = string.IsNullOrEmpty(outputText) ? 0u : ParseNumber(outputText),
-                Ddc = ddc,
-                Edid = ParseHexBytes((string)element.Element("edid") ?? string.Empty),
-                Capabilities = ((string)element.Element("capabilities") ?? string.Empty).Trim(),
-                VcpValues = new ReadOnlyCollection<MonitorVcpValue>(vcpValues),
-                TextValues = new ReadOnlyCollection<MonitorTextValue>(textValues)
-            };
-        }
-
-        private static string Required(XElement element, string name)
-        {
-            var value = (string)element.Attribute(name);
-            if (string.IsNullOrEmpty(value))
-            {
-                throw new FormatException("<" + element.Name + "> lacks the attribute " + name + ".");
-            }
-            return value;
-        }
-
-        private static byte ParseHexByte(string text)
-        {
-            return checked((byte)ParseHex(text));
-        }
-
-        private static uint ParseHex(string text)
-        {
-            text = text.Trim();
-            if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-            {
-                text = text.Substring(2);
-            }
-            return uint.Parse(text, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
-        }
-
-        private static uint ParseNumber(string text)
-        {
-            if (text == null)
-            {
-                throw new FormatException("A vcp entry lacks its value.");
-            }
-            text = text.Trim();
-            return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
-                ? ParseHex(text)
-                : uint.Parse(text, NumberStyles.None, CultureInfo.InvariantCulture);
-        }
-
-        private static byte[] ParseHexBytes(string text)
-        {
-            var digits = new string(text.Where(c => !char.IsWhiteSpace(c)).ToArray());
-            if (digits.Length % 2 != 0)
-            {
-                throw new FormatException("EDID hex has an odd number of digits.");
-            }
-            var bytes = new byte[digits.Length / 2];
-            for (var i = 0; i < bytes.Length; i++)
-            {
-                bytes[i] = byte.Parse(digits.Substring(i * 2, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
-            }
-            return bytes;
-        }
     }
 
-    /// <summary>
-    /// One monitor of the monitors file.
-    /// </summary>
+    /// <summary>One monitor of the file, on its own adapter.</summary>
     public sealed class MonitorEntry
     {
-        /// <summary>GDI name of the adapter output it hangs on, e.g. \\.\DISPLAY1.</summary>
-        public string AdapterName { get; internal set; }
-
-        /// <summary>DeviceString of the adapter (empty when the file gives none).</summary>
-        public string AdapterString { get; internal set; }
-
-        /// <summary>PnP id: EDID manufacturer letters and product code, e.g. HWP3140.</summary>
-        public string PnpId { get; internal set; }
-
-        /// <summary>Device instance, e.g. 5&amp;1a2b3c&amp;0&amp;UID4352.</summary>
-        public string Instance { get; internal set; }
-
-        /// <summary>Unique id: the fourth '&amp;' part of the instance, e.g. UID4352.</summary>
-        public string Uid { get; internal set; }
-
-        /// <summary>Device interface path, \\?\DISPLAY#pnp#instance#{monitor interface GUID}.</summary>
-        public string DeviceId { get; internal set; }
-
-        /// <summary>WMI instance name, DISPLAY\pnp\instance_0.</summary>
-        public string WmiInstanceName { get; internal set; }
-
-        /// <summary>DeviceString of the monitor, e.g. Generic PnP Monitor.</summary>
-        public string DeviceString { get; internal set; }
-
-        /// <summary>Friendly name (DisplayConfig target name).</summary>
-        public string FriendlyName { get; internal set; }
-
-        /// <summary>Video output technology (DISPLAYCONFIG_VIDEO_OUTPUT_TECHNOLOGY value).</summary>
-        public uint OutputTechnology { get; internal set; }
-
-        /// <summary>False when the monitor does not answer DDC/CI.</summary>
-        public bool Ddc { get; internal set; }
-
-        /// <summary>EDID bytes, 128 per block (empty when the file gives none).</summary>
-        public byte[] Edid { get; internal set; }
-
-        /// <summary>MCCS capability string (empty when the file gives none).</summary>
-        public string Capabilities { get; internal set; }
-
-        /// <summary>Initial VCP values.</summary>
-        public IReadOnlyList<MonitorVcpValue> VcpValues { get; internal set; }
-
-        /// <summary>Text values of VCP codes.</summary>
-        public IReadOnlyList<MonitorTextValue> TextValues { get; internal set; }
-    }
-
-    /// <summary>
-    /// Initial value of a VCP code (on a page of a paged vendor code; page 0 otherwise).
-    /// </summary>
-    public sealed class MonitorVcpValue
-    {
-        /// <summary>Creates an entry.</summary>
-        public MonitorVcpValue(byte code, byte page, uint value, uint? max)
+        internal MonitorEntry(XElement element)
         {
-            Code = code;
-            Page = page;
-            Value = value;
-            Max = max;
+            AdapterName = (string)element.Attribute("adapter");
+            PnpId = (string)element.Attribute("pnpId");
+            Instance = (string)element.Attribute("instance");
+            Uid = Instance.Split('&')[3];
+            DeviceString = (string)element.Attribute("deviceString") ?? string.Empty;
+            FriendlyName = (string)element.Attribute("friendlyName") ?? string.Empty;
+            OutputTechnology = Number((string)element.Attribute("outputTechnology") ?? "0");
+            Ddc = (bool?)element.Attribute("ddc") ?? true;
+            var edid = new string(((string)element.Element("edid") ?? string.Empty).Where(digit => !char.IsWhiteSpace(digit)).ToArray());
+            Edid = Enumerable.Range(0, edid.Length / 2).Select(i => Convert.ToByte(edid.Substring(i * 2, 2), 16)).ToArray();
+            Capabilities = ((string)element.Element("capabilities") ?? string.Empty).Trim();
+            VcpValues = element.Elements("vcp").ToDictionary(
+                vcp => Key(Convert.ToByte((string)vcp.Attribute("code"), 16), Convert.ToByte((string)vcp.Attribute("page") ?? "0", 16)),
+                vcp => (Number((string)vcp.Attribute("value")), Number((string)vcp.Attribute("max") ?? "0xFFFF")));
+            TextValues = element.Elements("text").ToDictionary(text => Convert.ToByte((string)text.Attribute("code"), 16), text => (string)text.Attribute("value"));
         }
 
-        /// <summary>VCP code.</summary>
-        public byte Code { get; }
+        public string AdapterName { get; }
 
-        /// <summary>Page (sub-code), 0 for plain codes.</summary>
-        public byte Page { get; }
+        public string PnpId { get; }
 
-        /// <summary>Current value at start.</summary>
-        public uint Value { get; }
+        public string Instance { get; }
 
-        /// <summary>Maximum value, null when the file gives none.</summary>
-        public uint? Max { get; }
-    }
+        /// <summary>The fourth '&amp;' part of the instance, as DMM takes it.</summary>
+        public string Uid { get; }
 
-    /// <summary>
-    /// Text value of a VCP code.
-    /// </summary>
-    public sealed class MonitorTextValue
-    {
-        /// <summary>Creates an entry.</summary>
-        public MonitorTextValue(byte code, string text)
+        public string DeviceId => @"\\?\DISPLAY#" + PnpId + "#" + Instance + "#{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}";
+
+        public string WmiInstanceName => @"DISPLAY\" + PnpId + @"\" + Instance + "_0";
+
+        public string DeviceString { get; }
+
+        public string FriendlyName { get; }
+
+        public uint OutputTechnology { get; }
+
+        /// <summary>Whether DDC/CI answers.</summary>
+        public bool Ddc { get; }
+
+        public byte[] Edid { get; }
+
+        public string Capabilities { get; }
+
+        /// <summary>Initial VCP values and maxima by Key(code, page).</summary>
+        public Dictionary<int, (uint Value, uint Max)> VcpValues { get; }
+
+        public Dictionary<byte, string> TextValues { get; }
+
+        public static int Key(byte code, byte page)
         {
-            Code = code;
-            Text = text;
+            return code << 8 | page;
         }
 
-        /// <summary>VCP code.</summary>
-        public byte Code { get; }
-
-        /// <summary>The text.</summary>
-        public string Text { get; }
+        private static uint Number(string text)
+        {
+            return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? uint.Parse(text.Substring(2), NumberStyles.HexNumber) : uint.Parse(text);
+        }
     }
 }
