@@ -90,27 +90,6 @@ namespace IXVEVO.Landarex.ServerStandIn
             }
         }
 
-        /// <summary>Waits until at least one agent is connected.</summary>
-        public bool WaitForClient(TimeSpan timeout)
-        {
-            var deadline = DateTime.UtcNow + timeout;
-            lock (connections)
-            {
-                while (connections.Count == 0)
-                {
-                    var left = deadline - DateTime.UtcNow;
-                    if (left <= TimeSpan.Zero)
-                    {
-                        return false;
-                    }
-
-                    Monitor.Wait(connections, left);
-                }
-
-                return true;
-            }
-        }
-
         /// <summary>
         /// Takes the oldest message an agent sent, with its payload deserialized (the raw bytes
         /// when they could not be). False when none came within the timeout.
@@ -165,11 +144,10 @@ namespace IXVEVO.Landarex.ServerStandIn
                 }
 
                 connections.Add(connection);
-                Monitor.PulseAll(connections);
             }
 
             Write($"Agent {connection.Id} connected from {connection.Remote}");
-            var reason = connection.Run((message, binary) => OnMessage(connection, message, binary));
+            var reason = connection.Run(message => OnMessage(connection, message));
             lock (connections)
             {
                 connections.Remove(connection);
@@ -184,33 +162,15 @@ namespace IXVEVO.Landarex.ServerStandIn
             Write($"Agent {connection.Id} gone: {reason}");
         }
 
-        private void OnMessage(WebSocketConnection connection, byte[] message, bool binary)
+        private void OnMessage(WebSocketConnection connection, byte[] message)
         {
-            if (!binary)
+            if (message.Length < HeaderPacket.Size || HeaderPacket.FromBytes(message).DataLength > message.Length - HeaderPacket.Size)
             {
-                Write($"Agent {connection.Id} sent a text message of {message.Length} bytes; ignored (the protocol is binary)");
-                return;
-            }
-
-            if (message.Length < HeaderPacket.Size)
-            {
-                Write($"Agent {connection.Id} sent {message.Length} bytes, less than a header; ignored");
+                Write($"Agent {connection.Id} sent {message.Length} bytes that are not a whole packet; ignored");
                 return;
             }
 
             var header = HeaderPacket.FromBytes(message);
-            long available = message.Length - HeaderPacket.Size;
-            if (header.DataLength > available)
-            {
-                Write($"Agent {connection.Id}: {header.CommandType} packet {header.PacketId} says {header.DataLength} payload bytes but has {available}; ignored");
-                return;
-            }
-
-            if (header.DataLength < available)
-            {
-                Write($"Agent {connection.Id}: {header.CommandType} packet {header.PacketId} has {available - header.DataLength} bytes past its DataLength; they are dropped");
-            }
-
             var bytes = new byte[header.DataLength];
             Array.Copy(message, HeaderPacket.Size, bytes, 0, bytes.Length);
             object payload = bytes;
