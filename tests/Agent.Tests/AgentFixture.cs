@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using IXVEVO.Displays.CommandEngine.PacketParser;
+using IXVEVO.Displays.Common;
 using IXVEVO.Displays.Common.Interop;
 using IXVEVO.Landarex.Host.Agent.Communication;
 using IXVEVO.Landarex.Host.Agent.Unity;
@@ -48,6 +49,7 @@ public sealed class AgentFixture : IDisposable
         Agent.StartOsdPoll();
         Agent.Connect(ServerAddress).Wait();
         new Thread(Agent.ConnectionPoll) { IsBackground = true }.Start();
+        Expect((header, payload) => header.CommandType == CommandType.Initialize ? payload : null);
     }
 
     public string MonitorsPath { get; }
