@@ -1,10 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using IXVEVO.Displays.CommandEngine.DTO;
 using IXVEVO.Displays.CommandEngine.ParserModel;
 using IXVEVO.Displays.Common;
+using IXVEVO.Displays.Common.Interop;
+using IXVEVO.Displays.Common.Interop.Structures;
 using IXVEVO.Displays.Crypto;
 using IXVEVO.Displays.Display;
 using IXVEVO.Displays.Enum;
@@ -159,5 +162,30 @@ public class RuleTests
             Environment.SetEnvironmentVariable("IXVEVO_MONITORS", fixture.MonitorsPath);
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public void DisplayWatcher_RaisesOnArrivalAndLidClose_NotOnRemovalOrTheFirstLidReport()
+    {
+        var watcher = new DisplayChangeWatcher(UnityManager.LoggerInstance);
+        var changes = 0;
+        watcher.DisplayChanged += () => changes++;
+        var handled = false;
+
+        watcher.WndProc(IntPtr.Zero, Constants.WM_DEVICECHANGE, new IntPtr(Constants.DBT_DEVICEREMOVECOMPLETE), IntPtr.Zero, ref handled);
+        Assert.Equal(0, changes);
+        watcher.WndProc(IntPtr.Zero, Constants.WM_DEVICECHANGE, new IntPtr(Constants.DBT_DEVICEARRIVAL), IntPtr.Zero, ref handled);
+        Assert.Equal(1, changes);
+
+        foreach (var lid in new byte[] { 1, 1, 0 })
+        {
+            var settings = new PowerBroadCastSettings { PowerSetting = new Guid(0xBA3E0F4D, 0xB817, 0x4094, 0xA2, 0xD1, 0xD5, 0x63, 0x79, 0xE6, 0xA0, 0xF3), DataLength = 1, Data = lid };
+            var pointer = Marshal.AllocHGlobal(Marshal.SizeOf(settings));
+            Marshal.StructureToPtr(settings, pointer, false);
+            watcher.WndProc(IntPtr.Zero, Constants.WM_POWERBROADCAST, new IntPtr(Constants.PBT_POWERSETTINGCHANGE), pointer, ref handled);
+            Marshal.FreeHGlobal(pointer);
+        }
+
+        Assert.Equal(2, changes);
     }
 }
