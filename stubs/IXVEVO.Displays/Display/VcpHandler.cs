@@ -49,7 +49,7 @@ namespace IXVEVO.Displays.Display.VCPManager
         public bool ExecuteSetVcp(VcpFunction vcpFunction, int value, bool isHpManufactured, string productNameDescription, IntPtr monitorHandle)
         {
             var map = dllLoader.GetClassInstance(isHpManufactured, productNameDescription);
-            if (!Find(map, vcpFunction, out var code, out var page, out _))
+            if (!Find(map, vcpFunction, out var code, out var page))
             {
                 return false;
             }
@@ -66,16 +66,18 @@ namespace IXVEVO.Displays.Display.VCPManager
             maxValue = 0;
             isSuccess = false;
             var map = dllLoader.GetClassInstance(isHpManufactured, productNameDescription);
-            if (!Find(map, vcpFunction, out var code, out var page, out _)
-                || (page != 0 && !WinApi.SetVCPFeature(monitorHandle, code, page << 16 | SelectPage))
-                || !WinApi.GetVCPFeatureAndVCPFeatureReply(monitorHandle, code, IntPtr.Zero, out var current, out var maximum))
+            var feature = Find(map, vcpFunction, out var code, out var page) && (page == 0 || WinApi.SetVCPFeature(monitorHandle, code, page << 16 | SelectPage))
+                ? MonitorHandler.GetVcpFeature(monitorHandle, code)
+                : null;
+            if (feature == null)
             {
                 logger.WriteLog(EventLevel.Verbose, $"VcpHandler::ExecuteGetVcp {vcpFunction} failed");
                 return Invalid;
             }
 
             isSuccess = true;
-            maxValue = (int)maximum;
+            maxValue = (int)feature.MaximumValue;
+            var current = feature.CurrentValue;
             var subVcpFunction = current <= byte.MaxValue ? (int)map.GetSubVcpFunctionOfByte((byte)current, vcpFunction) : Invalid;
             return subVcpFunction != Invalid ? subVcpFunction : (int)current;
         }
@@ -86,16 +88,16 @@ namespace IXVEVO.Displays.Display.VCPManager
             return Task.Run(() =>
             {
                 var map = dllLoader.GetClassInstance(isHpManufactured, productNameDescription);
-                return Find(map, vcpFunction, out var code, out _, out _) && WinApi.ReadVcpText(monitorHandle, code, out var text) ? text : string.Empty;
+                return Find(map, vcpFunction, out var code, out _) && WinApi.ReadVcpText(monitorHandle, code, out var text) ? text : string.Empty;
             });
         }
 
-        private bool Find(IDisplayModelVcpMap map, VcpFunction vcpFunction, out byte code, out byte page, out FeatureType featureType)
+        private bool Find(IDisplayModelVcpMap map, VcpFunction vcpFunction, out byte code, out byte page)
         {
             var isFound = false;
+            var featureType = default(FeatureType);
             code = 0;
             page = 0;
-            featureType = default(FeatureType);
             map?.GetHexValueOfVcpFunction(vcpFunction, ref isFound, ref featureType, ref code, ref page);
             if (!isFound)
             {
