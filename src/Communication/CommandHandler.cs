@@ -276,7 +276,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                                 monitorDto.DisplayStatus = DisplayStatus.Connected;
                                 monitorDto.IsCheckedConnectionStatus = true;
                             }
-                            else
+                            else if (!resUidColl.ContainsKey(monitorDto.Uid))
                             {
                                 logger.WriteLog(EventLevel.Informational, "#Screen disconnected" + monitorDto.DeviceName + " uid:" + monitorDto.Uid);
                                 monitorDto.DisplayStatus = DisplayStatus.NotConnected;
@@ -1233,6 +1233,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                     if (vcpFeature != null)
                     {
                         logger.WriteLog(EventLevel.Informational, "Get VCP done successfully!");
+                        command.Value = vcpFeature.CurrentValue;
                         command.CommandStatus = CommandStatus.Success;
                         returnVal = true;
                     }

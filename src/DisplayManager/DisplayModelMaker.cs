@@ -1489,11 +1489,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                         }
 
                         FeatureValueList.Add(featureValueDto);
-                        // Starts a background clock-setting task once per reported feature, not
-                        // once per monitor. The task is not awaited, and its exceptions are not
-                        // observed.
-                        Task.Run(() => { ApplyInitialValueToMonitor(monitordto); });
                     }
+                    Task.Run(() => { ApplyInitialValueToMonitor(monitordto); });
                 }
                 return FeatureValueList;
             }

@@ -118,6 +118,8 @@ public class JobTests
         Assert.Equal(CommandStatus.Success, ack.CommandStatusPacket.VcpCommands.Last().CommandStatus);
         var monitor = fixture.CommandHandler.GetMonitorBySerialnumber(V2Serial);
         Assert.Equal(33u, MonitorHandler.GetVcpFeature(monitor.MonitorHandle, 0x12).CurrentValue);
+        var read = fixture.Send($"vcpget {V2Serial} 12", Ack(AckType.VcpRequest));
+        Assert.Equal(33u, read.CommandStatusPacket.VcpCommands.Last().Value);
     }
 
     [Fact]
@@ -190,14 +192,24 @@ public class JobTests
     {
         var original = File.ReadAllText(fixture.MonitorsPath);
         var unplugged = XDocument.Parse(original);
-        unplugged.Root.Elements().Where(monitor => (string)monitor.Attribute("adapter") == @"\\.\DISPLAY2").Remove();
+        var third = new XElement(unplugged.Root.Elements().Last());
+        third.SetAttributeValue("adapter", @"\\.\DISPLAY3");
+        third.SetAttributeValue("instance", "5&1a2b3c&0&UID4354");
+        third.Element("edid").Value = third.Element("edid").Value.Replace("414243303030313935300A", "414243303030313935310A");
+        unplugged.Root.Add(third);
         try
         {
             fixture.Drain();
             unplugged.Save(fixture.MonitorsPath);
             RaiseDisplayChange();
+            fixture.Expect((header, payload) => Data(DataRequestType.RequestMonitorStatusUpdate)(header, payload)?.Monitors.Count == 3 ? payload : null, 30);
+            unplugged.Root.Elements().Where(monitor => (string)monitor.Attribute("adapter") == @"\\.\DISPLAY2").Remove();
+            unplugged.Save(fixture.MonitorsPath);
+            RaiseDisplayChange();
             var update = fixture.Expect(Data(DataRequestType.RequestMonitorStatusUpdate), 30);
             Assert.Equal(DisplayStatus.NotConnected, update.Monitors.Single(monitor => monitor.SerialNumber == LegacySerial).DisplayStatus);
+            var result = fixture.Send("features", Data(DataRequestType.RequestFeatureAndSubFeatureData));
+            Assert.Equal(new[] { 5, 3 }, result.FeatureValues.Where(value => value.Feature.FeatureEnum == (int)VcpFunction.SHARPNESS).Select(value => value.Value));
         }
         finally
         {
