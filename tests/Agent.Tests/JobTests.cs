@@ -195,7 +195,7 @@ public class JobTests
         var third = new XElement(unplugged.Root.Elements().Last());
         third.SetAttributeValue("adapter", @"\\.\DISPLAY3");
         third.SetAttributeValue("instance", "5&1a2b3c&0&UID4354");
-        third.Element("edid").Value = third.Element("edid").Value.Replace("414243303030313935300A", "414243303030313935310A");
+        third.Element("edid").Value = third.Element("edid").Value.Replace("414243303030313935300A2020004F", "414243303030313935310A2020004E");
         unplugged.Root.Add(third);
         try
         {
