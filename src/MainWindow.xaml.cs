@@ -369,12 +369,12 @@ namespace IXVEVO.Landarex.Host.Agent
                         var sMode = schedulerData.SchedulerMode == SubVcpFunction.MonitorOn ? "power off" : "sleep";
                         DateTime dtNotify = schedulerData.NextRunTime;
                         TimeSpan duration = dtNotify - DateTime.Now;
-                        // Minutes is the minutes component of the span, not its total, and is
-                        // truncated: a run 1 h 5 min ahead shows 5, and 4 min 50 s ahead shows 4.
-                        int minute = duration.Minutes;
+                        // The whole span in minutes, to the nearest minute: a run 1 h 5 min ahead
+                        // shows 65, and 4 min 50 s ahead shows 5.
+                        int minute = (int)Math.Round(duration.TotalMinutes);
 
                         string message = monitorDto.ProductNameDescription + " monitor will " + String.Format("{0} {1} {2} {3}", sMode, "in", minute, "minutes");
-                        string iconPath = Path.GetFullPath("hplogo.png");
+                        string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hplogo.png");
 
                         UnityManager.ToastHandlerInstance.PopupToast(message, "IXVEVO Display Service", string.Empty, iconPath);
                     }

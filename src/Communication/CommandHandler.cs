@@ -781,7 +781,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
         {
             try
             {
-                if (displayModel.MonitorDtoList.Where(dto => dto.SerialNumber.Equals(serialNumeber))
+                if (displayModel.MonitorDtoList.Where(dto => serialNumeber.Equals(dto.SerialNumber))
                 .Select(dto => dto.MonitorFeatures).Where(dtoFeatureList => dtoFeatureList != null)
                 .Any(dtoFeatureList => dtoFeatureList.Any(monitorFeatureDto => monitorFeatureDto.Feature.FeatureEnum == (int)vcpFunction)))
                 {
@@ -804,7 +804,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
         {
             try
             {
-                var monitorDto = displayModel.MonitorDtoList.FirstOrDefault(dto => dto.SerialNumber.Equals(serialNumeber));
+                var monitorDto = displayModel.MonitorDtoList.FirstOrDefault(dto => serialNumeber.Equals(dto.SerialNumber));
                 if (monitorDto != null)
                 {
                     return vcpHandler.ReadStringValueOfVcp(VcpFunction.PACKAGE_VERSION,
@@ -830,7 +830,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
             try
             {
                 logger.WriteLog(EventLevel.Verbose, "CommandHandler::GetMonitorBySerialnumber -Start");
-                var dtos = displayModel.MonitorDtoList.Cast<MonitorDto>().Where(monitor => monitor.SerialNumber.Equals(serialNumber))?.ToList();
+                var dtos = displayModel.MonitorDtoList.Cast<MonitorDto>().Where(monitor => serialNumber.Equals(monitor.SerialNumber))?.ToList();
                 if (dtos.Any())
                 {
                     monitorDto = dtos.First();
@@ -1191,7 +1191,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                     {
                         if (vcpFunction == VcpFunction.ALL_COLOR || vcpFunction == VcpFunction.COLOR_PRESET_SELECT || vcpFunction == VcpFunction.INPUT_COLOR_FORMAT)
                         {
-                            returnVal = ProcessColorCommand(command, monitorDto);
+                            returnVal = ProcessColorCommand(command, monitorDto) && returnVal;
                         }
                         else if (vcpHandler.ExecuteSetVcp(vcpFunction, (int)command.Value, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle))
                         {
@@ -1222,7 +1222,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
         private bool ExecuteVcpCommand(GetSet getset, List<VcpCommand> commandList, MonitorDto monitorDto, ref PacketParserEngine returnPacket)
         {
             logger.WriteLog(EventLevel.Informational, "Executing VCP command from server");
-            var returnVal = false;
+            var returnVal = true;
             foreach (VcpCommand command in commandList)
             {
                 VcpFeatureModel vcpFeature = null;
@@ -1235,7 +1235,6 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                         logger.WriteLog(EventLevel.Informational, "Get VCP done successfully!");
                         command.Value = vcpFeature.CurrentValue;
                         command.CommandStatus = CommandStatus.Success;
-                        returnVal = true;
                     }
                     else
                     {
@@ -1247,7 +1246,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                 else if (getset == GetSet.Set)
                 {
                     logger.WriteLog(EventLevel.Informational, string.Format("SetFeature - DisplayHandle = {0} vcpHexValue ={1} value ={2}", monitorDto.MonitorHandle, command.VcpCode, command.Value));
-                    returnVal = WinApi.SetVCPFeature(monitorDto.MonitorHandle, command.VcpCode, Convert.ToInt32(command.Value));
+                    returnVal = WinApi.SetVCPFeature(monitorDto.MonitorHandle, command.VcpCode, Convert.ToInt32(command.Value)) && returnVal;
                     Thread.Sleep(200);
                     vcpFeature = MonitorHandler.GetVcpFeature(monitorDto.MonitorHandle, command.VcpCode);
                     command.CommandStatus = ((long?)vcpFeature?.CurrentValue == command.Value) ? CommandStatus.Success : CommandStatus.Failed;

@@ -43,6 +43,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
     {
         private uint physicalMonitorsCount = 0;
         private PhysicalMonitor[] physicalMonitorArray;
+        private readonly List<PhysicalMonitor[]> physicalMonitorArrays = new List<PhysicalMonitor[]>();
         private readonly Dictionary<string, IntPtr> serialNumHandleCollection = new Dictionary<string, IntPtr>();
         private readonly EdidReader edidReader;
         private static List<MonitorInfoWithHandle> _monitorInfos;
@@ -348,11 +349,12 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                             throw new Exception("Cannot get monitor count!");
                         }
 
-                        // physicalMonitorArray is overwritten for each HMONITOR. Dispose only
-                        // frees the array and count from the last iteration.
+                        // physicalMonitorArray is overwritten for each HMONITOR; each filled array is
+                        // also kept in physicalMonitorArrays, which Dispose frees.
                         physicalMonitorArray = new PhysicalMonitor[physicalMonitorsCount];
                         if (WinApi.GetPhysicalMonitorsFromHMONITOR(info.MonitorHandle, physicalMonitorsCount, physicalMonitorArray))
                         {
+                            physicalMonitorArrays.Add(physicalMonitorArray);
                             var haveMore = false;
                             var retry = false;
                             var monitorModel = new MonitorModel()
@@ -395,7 +397,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                                     // For example, with 2 physical monitors, the first matching
                                     // entry takes index 0 and the next takes index 1. count then
                                     // wraps to 0.
-                                    if (videoOutput.ContainsKey(monitorModel.Uid) && physicalMonitorArray.Length >= count)
+                                    if (videoOutput.ContainsKey(monitorModel.Uid) && physicalMonitorArray.Length > count)
                                     {
                                         monitorModel.MonitorHandle = physicalMonitorArray[count].hPhysicalMonitor;
                                         logger.WriteLog(EventLevel.Informational, "####Adding " + monitorModel.Uid + " in MonitorModelSet");
@@ -744,9 +746,11 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
             try
             {
                 // Query for all the monitors (desktop and non desktop) from wmi database
-                var wmiQuery = new ManagementObjectSearcher(@"root\WMI", "SELECT InstanceName, VideoOutputTechnology FROM WmiMonitorConnectionParams");
-                foreach (var getItems in wmiQuery.Get())
+                using var wmiQuery = new ManagementObjectSearcher(@"root\WMI", "SELECT InstanceName, VideoOutputTechnology FROM WmiMonitorConnectionParams");
+                using var wmiResults = wmiQuery.Get();
+                foreach (var getItems in wmiResults)
                 {
+                    using var wmiItem = getItems;
                     string[] deviceDetailKeys = null;
                     var instanceName = getItems.Properties["InstanceName"].Value.ToString();
                     var videoOutputTech = Convert.ToUInt32(getItems.Properties["VideoOutputTechnology"].Value);
@@ -771,10 +775,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                                     uid = handle[0];
                                 }
                             }
-                            // This duplicate check uses the raw part, while the entry is added
-                            // under the trimmed uid. A repeated trimmed UID can therefore make Add
-                            // throw, which ends the query in the catch.
-                            if (!videoOutput.ContainsKey(deviceDetailKeys[3]))
+                            // Only the first instance of each trimmed uid is kept.
+                            if (!videoOutput.ContainsKey(uid))
                             {
                                 videoOutput.Add(uid, videoOutputTech);
                                 logger.WriteLog(EventLevel.Informational, $"Filling UID-Video collection{uid} : {videoOutputTech}");
@@ -1083,8 +1085,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                                 }
                             }
                         }
-                        // PartNumber is read over DDC only when the model lacks one. A model that
-                        // already has one never copies it into the DTO.
+                        // PartNumber is read over DDC only when the model lacks one.
+                        monitordto.PartNumber = model.PartNumber;
                         if (string.IsNullOrEmpty(model.PartNumber))
                         {
                             var readStringValueOfVcp = UnityManager.VcpHandlerInstance.ReadStringValueOfVcp((VcpFunction)VcpCommandCollection.DISPLAY_PART_NUMBER, model.IsHpManufactured, model.ProductNameDescription, model.MonitorHandle);
@@ -2070,8 +2072,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                 }
 
                 logger.WriteLog(EventLevel.Informational, "Manufacturer: " + manufacturer + " ProductNameDescription: " + model.ProductNameDescription);
-                // Non-legacy monitors from other manufacturers get neither map, so FillMonitorDto
-                // then fails for them in the V1 path.
+                // Only IXVEVO monitors with nested groups get the V2 map; every other monitor,
+                // nested groups or not, gets the V1 map.
                 if (model.IsHpManufactured && flag)
                 {
                     var vcpHandler = new VcpHandler(UnityManager.DllLoaderInstance, logger);
@@ -2099,7 +2101,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                         throw new Exception();
                     }
                 }
-                if (!flag)
+                else
                 {
                     MakeV1VcpData(vcpBeyondBraceData, vcpFirstBraceData);
                 }
@@ -2187,7 +2189,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
             GC.SuppressFinalize(this);
         }
         /// <summary>
-        /// Frees only the physical monitor handles from the last array fetched in
+        /// Frees the physical monitor handles of every array fetched in
         /// FillHandleDeviceCollection. The handles copied into MonitorDto and into the
         /// serial-to-handle map become invalid afterwards.
         /// </summary>
@@ -2195,9 +2197,10 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         {
             if (disposing)
             {
-                if (physicalMonitorsCount > 0)
+                foreach (var monitorArray in physicalMonitorArrays)
                 {
-                    WinApi.DestroyPhysicalMonitors(physicalMonitorsCount, ref physicalMonitorArray);
+                    var handles = monitorArray;
+                    WinApi.DestroyPhysicalMonitors((uint)handles.Length, ref handles);
                 }
             }
         }

@@ -28,27 +28,26 @@ namespace IXVEVO.Landarex.Host.Agent.Unity
             EventLevel logLevel = EventLevel.Verbose;
             bool isLoglevelSet = false;
             // Log level defaults to Verbose. If the LogLevel value exists, isLoglevelSet becomes
-            // true even when the value is empty or fails to parse; a failed TryParse leaves
-            // logLevel at default(EventLevel), which is LogAlways, not Verbose.
+            // true even when the value is empty or fails to parse; a value that fails to parse
+            // keeps Verbose.
             if(RegistryHandler.CheckKeyNameExistance("DisplayService","LogLevel", @"SOFTWARE\IXVEVO"))
             {
                 isLoglevelSet = true;
                 var loglevelRegValue = RegistryHandler.ReadBaseKey("LogLevel", @"SOFTWARE\IXVEVO" + @"\" + "DisplayService");
                 if(!string.IsNullOrEmpty(loglevelRegValue))
                 {                    
-                    Enum.TryParse(loglevelRegValue, out logLevel);
+                    logLevel = Enum.TryParse(loglevelRegValue, out EventLevel parsedLevel) ? parsedLevel : logLevel;
                 }
             }
             ILogger loggerInstance = new NLogFileLogger($"{Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}\\IXVEVO\\IXVEVO Display Service", Settings.Default.fileName, logLevel, isLoglevelSet, "");
             UnityContainer.RegisterInstance(loggerInstance);
             // Types with ContainerControlledLifetimeManager are singletons, so each *Instance
-            // property returns the same object. VcpHandler, ISchedulerHandler and IToastHandler
-            // are registered without it and give a new object on every resolve, so handlers
-            // subscribed on one SchedulerHandlerInstance are not on the next.
+            // property returns the same object. VcpHandler and IToastHandler are registered
+            // without it and give a new object on every resolve.
             UnityContainer.RegisterType<DllLoader>(new ContainerControlledLifetimeManager());
             UnityContainer.RegisterType<VcpHandler>();
             UnityContainer.RegisterType<DisplayChangeWatcher>(new ContainerControlledLifetimeManager());
-            UnityContainer.RegisterType<ISchedulerHandler, SchedulerHandler>();
+            UnityContainer.RegisterType<ISchedulerHandler, SchedulerHandler>(new ContainerControlledLifetimeManager());
             UnityContainer.RegisterType<IToastHandler, ToastHandler>();
             UnityContainer.RegisterType<ServerConnectionHandler>(new ContainerControlledLifetimeManager());
             UnityContainer.RegisterType<EdidReader>(new ContainerControlledLifetimeManager());

@@ -48,12 +48,15 @@ namespace System.Management
     }
 
     /// <summary>Result of a query; its items are ManagementBaseObjects, as in WMI.</summary>
-    public class ManagementObjectCollection : List<ManagementBaseObject>
+    public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>A WMI object: a class instance or a method's parameters.</summary>
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         public PropertyDataCollection Properties { get; } = new PropertyDataCollection();
 
@@ -61,6 +64,10 @@ namespace System.Management
         {
             get => Properties[propertyName].Value;
             set => Properties.Set(propertyName, value);
+        }
+
+        public void Dispose()
+        {
         }
     }
 

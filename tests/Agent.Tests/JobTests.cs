@@ -196,13 +196,16 @@ public class JobTests
         third.SetAttributeValue("adapter", @"\\.\DISPLAY3");
         third.SetAttributeValue("instance", "5&1a2b3c&0&UID4354");
         third.Element("edid").Value = third.Element("edid").Value.Replace("414243303030313935300A2020004F", "414243303030313935310A2020004E");
+        third.Element("capabilities").Value = third.Element("capabilities").Value.Replace("14(01 02 05 06 0B 0E)", "14(01(01 02) 02 05 06 0B 0E)");
         unplugged.Root.Add(third);
         try
         {
             fixture.Drain();
+            RegistryHandler.Write(LegacySerial, "PARTNUMBER", "ABC1950-PN", ServicePath);
             unplugged.Save(fixture.MonitorsPath);
             RaiseDisplayChange();
-            fixture.Expect((header, payload) => Data(DataRequestType.RequestMonitorStatusUpdate)(header, payload)?.Monitors.Count == 3 ? payload : null, 30);
+            var added = fixture.Expect((header, payload) => Data(DataRequestType.RequestMonitorStatusUpdate)(header, payload)?.Monitors.Count == 3 ? ((PacketParserEngine)payload).DataResult : null, 30);
+            Assert.Equal("ABC1950-PN", added.Monitors.Single(monitor => monitor.SerialNumber == LegacySerial).PartNumber);
             unplugged.Root.Elements().Where(monitor => (string)monitor.Attribute("adapter") == @"\\.\DISPLAY2").Remove();
             unplugged.Save(fixture.MonitorsPath);
             RaiseDisplayChange();
@@ -252,10 +255,9 @@ public class JobTests
     {
         var warnings = new BlockingCollection<SchedulerData>();
         var expired = new BlockingCollection<SchedulerData>();
-        var scheduler = UnityManager.SchedulerHandlerInstance;
-        scheduler.InitializeSchedulerTimeNotification(300, "DisplayServiceTask_J14");
-        scheduler.OnSchedulerMonitorOffNotified += warnings.Add;
-        scheduler.OnSchedulerExpired += expired.Add;
+        UnityManager.SchedulerHandlerInstance.InitializeSchedulerTimeNotification(300, "DisplayServiceTask_J14");
+        UnityManager.SchedulerHandlerInstance.OnSchedulerMonitorOffNotified += warnings.Add;
+        UnityManager.SchedulerHandlerInstance.OnSchedulerExpired += expired.Add;
 
         var soon = DateTime.Now.AddMinutes(2);
         Assert.True(fixture.Server.Execute($"schedule {LegacySerial} J14a {soon:yyyy-MM-ddTHH:mm} Weekly PowerOff"));
