@@ -14,6 +14,7 @@ using IXVEVO.Displays.Enum;
 using IXVEVO.Displays.Utilities;
 using IXVEVO.Landarex.Host.Agent.Communication;
 using IXVEVO.Landarex.Host.Agent.DisplayManager;
+using IXVEVO.Landarex.Host.Agent.Helpers;
 using IXVEVO.Landarex.Host.Agent.Properties;
 using IXVEVO.Landarex.Host.Agent.Scheduler;
 using IXVEVO.Landarex.Host.Agent.Unity;
@@ -41,7 +42,7 @@ namespace IXVEVO.Landarex.Host.Agent
 
                 var productRelease = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(Properties.ProductReleaseVer), false).Cast<Properties.ProductReleaseVer>();
                 logger = UnityManager.LoggerInstance;
-                logger.WriteLog(EventLevel.Informational, "HPDisplayManagerHostAgent V " + productRelease.ToArray()[0].Version);
+                logger.WriteLog(EventLevel.Informational, Constants.HpDisplayManagerHostAgent + " V " + productRelease.ToArray()[0].Version);
                 logger.WriteLog(EventLevel.Informational, "Main window loading...");
                 server = UnityManager.ServerConnectionHandlerInstance;
                 commandHandler = UnityManager.CommandHandlerInstance;
@@ -63,7 +64,7 @@ namespace IXVEVO.Landarex.Host.Agent
                 StartWatchDog();
 
                 SubscribeMonitorOffNotification();                
-                TheftPinsync();
+                StartTheftPinSync();
                 logger.WriteLog(EventLevel.Informational, "Leaving Mainwindow constuctor...");
             }
             catch (Exception ex)
@@ -72,12 +73,11 @@ namespace IXVEVO.Landarex.Host.Agent
             }
         }
 
-        private void TheftPinsync()
+        private void StartTheftPinSync()
         {
-            // The interval is in milliseconds, so 120000 reapplies the stored PINs every two
-            // minutes.
-            var pollTime = 120000;
-            theftSyncTimer = new Timer(pollTime);
+            // The interval is in milliseconds, so TwoMinute (120000) reapplies the stored PINs
+            // every two minutes.
+            theftSyncTimer = new Timer(Constants.TwoMinute);
             theftSyncTimer.Elapsed += TheftPinSync;
             theftSyncTimer.Start();
             logger.WriteLog(EventLevel.Informational, "Theft Pin sync timer started");
@@ -91,21 +91,21 @@ namespace IXVEVO.Landarex.Host.Agent
         {
             try
             {
-                var monitorDto = UnityManager.DisplayModelMakerInstance;
+                var displayModelMaker = UnityManager.DisplayModelMakerInstance;
                 var vcpHandler = new VcpHandler(UnityManager.DllLoaderInstance, logger);
                 CipherHandler cipherHandler = new CipherHandler();
-                foreach (var monitorData in monitorDto?.MonitorDtoList)
+                foreach (var monitorData in displayModelMaker?.MonitorDtoList)
                 {
-                    if (RegistryHandler.CheckExistance(monitorData.SerialNumber, @"SOFTWARE\IXVEVO\DisplayService"))
+                    if (RegistryHandler.CheckExistance(monitorData.SerialNumber, Constants.AppRegPath))
                     {
                         // A monitor gets a PIN only when its registry entry exists and its
                         // TheftStatus equals the description of TheftDeterrentAction.Enabled;
                         // every other case is only logged.
-                        var result = RegistryHandler.Read(monitorData.SerialNumber, "TheftStatus", @"SOFTWARE\IXVEVO" + @"\" + "DisplayService");
+                        var result = RegistryHandler.Read(monitorData.SerialNumber, "TheftStatus", Constants.LogRegPath + @"\" + Constants.Displays);
 
                         if (GetDescriptor.GetDescription(TheftDeterrentAction.Enabled) == result)
                         {
-                            var theftPin = RegistryHandler.Read(monitorData?.SerialNumber, "TheftPin", @"SOFTWARE\IXVEVO" + @"\" + "DisplayService");
+                            var theftPin = RegistryHandler.Read(monitorData?.SerialNumber, "TheftPin", Constants.LogRegPath + @"\" + Constants.Displays);
 
 
                             if (!string.IsNullOrEmpty(theftPin))
@@ -117,7 +117,7 @@ namespace IXVEVO.Landarex.Host.Agent
                                     // part first; the 200 ms pause spaces the two writes to the
                                     // same handle.
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SetTheftPinLow, lowVal, monitorData.IsHpManufactured, monitorData.ProductNameDescription, monitorData.MonitorHandle);
-                                    Thread.Sleep(200);
+                                    Thread.Sleep(Constants.Twohundread);
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SetTheftPinHigh, highVal, monitorData.IsHpManufactured, monitorData.ProductNameDescription, monitorData.MonitorHandle);
                                     logger.WriteLog(EventLevel.Informational, "TheftPinSync:" + monitorData.ProductNameDescription + " theft pin applied ");
                                 }
@@ -196,9 +196,7 @@ namespace IXVEVO.Landarex.Host.Agent
 
         private void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e)
         {
-            PowerModes primaryStatus = e.Mode;
-
-            if (primaryStatus == PowerModes.Resume)
+            if (e.Mode == PowerModes.Resume)
             {
                 UnityManager.LoggerInstance.WriteLog(EventLevel.Informational, "Resume From Sleep Detected!!!!!!");
                 // Waits six seconds after resume before rescanning displays; this blocks the
@@ -240,7 +238,7 @@ namespace IXVEVO.Landarex.Host.Agent
             {
                 // Delays hooking the window procedure by five seconds; the hook itself must run on
                 // the UI thread, hence Dispatcher.Invoke.
-                Thread.Sleep(5 * 1000);
+                Thread.Sleep(Constants.Fivesec);
                 Dispatcher.Invoke(() =>
                 {
                     UnityManager.DisplayChangeWatcherInstance.RegisterForPowerNotifications();
@@ -279,7 +277,7 @@ namespace IXVEVO.Landarex.Host.Agent
         {
             try
             {
-                var processes = Process.GetProcessesByName("WatchDog");
+                var processes = Process.GetProcessesByName(Constants.WatchDogAppName);
                 if (processes.Length == 0)
                 {
                     watchDogProcess = Process.Start(AppDomain.CurrentDomain.BaseDirectory + "WatchDog.exe");
@@ -335,7 +333,7 @@ namespace IXVEVO.Landarex.Host.Agent
                 await server.Connect(Settings.Default.serverAddressPath).ConfigureAwait(false);
                 var pollThread = new Thread(server.ConnectionPoll);
                 pollThread.Start();
-                Thread.Sleep(1000);
+                Thread.Sleep(Constants.Onesec);
             }
             catch (Exception ex)
             {
@@ -345,10 +343,10 @@ namespace IXVEVO.Landarex.Host.Agent
 
         private void SubscribeMonitorOffNotification()
         {
-            var instance = UnityManager.SchedulerHandlerInstance;
-            instance.InitializeSchedulerTimeNotification(Settings.Default.MonitorOffNotifyPollInterval, "DisplayServiceTask_");
-            instance.OnSchedulerMonitorOffNotified += new SchedulerNotification(OnSchedulerNotificationReceived);
-            instance.OnSchedulerExpired += new SchedulerExpiredNotification(OnSchedulerExpiredReceived);
+            var schedulerHandler = UnityManager.SchedulerHandlerInstance;
+            schedulerHandler.InitializeSchedulerTimeNotification(Settings.Default.MonitorOffNotifyPollInterval, Constants.SchedulerTaskName);
+            schedulerHandler.OnSchedulerMonitorOffNotified += OnSchedulerNotificationReceived;
+            schedulerHandler.OnSchedulerExpired += OnSchedulerExpiredReceived;
         }
 
         private void OnSchedulerNotificationReceived(SchedulerData schedulerData)
@@ -366,17 +364,16 @@ namespace IXVEVO.Landarex.Host.Agent
 
                         // A MonitorOn scheduler mode is reported to the user as "power off"; any
                         // other mode as "sleep".
-                        var sMode = schedulerData.SchedulerMode == SubVcpFunction.MonitorOn ? "power off" : "sleep";
-                        DateTime dtNotify = schedulerData.NextRunTime;
-                        TimeSpan duration = dtNotify - DateTime.Now;
+                        var mode = schedulerData.SchedulerMode == SubVcpFunction.MonitorOn ? Constants.SchedulerToastMessagePowerOff : Constants.SchedulerToastMessageSleep;
+                        TimeSpan duration = schedulerData.NextRunTime - DateTime.Now;
                         // The whole span in minutes, to the nearest minute: a run 1 h 5 min ahead
                         // shows 65, and 4 min 50 s ahead shows 5.
-                        int minute = (int)Math.Round(duration.TotalMinutes);
+                        int minutes = (int)Math.Round(duration.TotalMinutes);
 
-                        string message = monitorDto.ProductNameDescription + " monitor will " + String.Format("{0} {1} {2} {3}", sMode, "in", minute, "minutes");
-                        string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hplogo.png");
+                        string message = monitorDto.ProductNameDescription + " " + Constants.SchedulerToastMessagePart1 + " " + String.Format("{0} {1} {2} {3}", mode, Constants.SchedulerToastMessagePart2, minutes, Constants.SchedulerToastMessagePart3);
+                        string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Constants.HpLogoPath);
 
-                        UnityManager.ToastHandlerInstance.PopupToast(message, "IXVEVO Display Service", string.Empty, iconPath);
+                        UnityManager.ToastHandlerInstance.PopupToast(message, Constants.ApplicationName, string.Empty, iconPath);
                     }
                 }
             }

@@ -7,6 +7,7 @@ using IXVEVO.Displays.Log;
 using IXVEVO.Displays.Utilities;
 using IXVEVO.Landarex.Host.Agent.Communication;
 using IXVEVO.Landarex.Host.Agent.DisplayManager;
+using IXVEVO.Landarex.Host.Agent.Helpers;
 using IXVEVO.Landarex.Host.Agent.Properties;
 using IXVEVO.Landarex.Host.Agent.Scheduler;
 using Unity;
@@ -30,16 +31,16 @@ namespace IXVEVO.Landarex.Host.Agent.Unity
             // Log level defaults to Verbose. If the LogLevel value exists, isLoglevelSet becomes
             // true even when the value is empty or fails to parse; a value that fails to parse
             // keeps Verbose.
-            if(RegistryHandler.CheckKeyNameExistance("DisplayService","LogLevel", @"SOFTWARE\IXVEVO"))
+            if(RegistryHandler.CheckKeyNameExistance(Constants.Displays,Constants.LogLevel, Constants.LogRegPath))
             {
                 isLoglevelSet = true;
-                var loglevelRegValue = RegistryHandler.ReadBaseKey("LogLevel", @"SOFTWARE\IXVEVO" + @"\" + "DisplayService");
+                var loglevelRegValue = RegistryHandler.ReadBaseKey(Constants.LogLevel, Constants.LogRegPath + @"\" + Constants.Displays);
                 if(!string.IsNullOrEmpty(loglevelRegValue))
                 {                    
                     logLevel = Enum.TryParse(loglevelRegValue, out EventLevel parsedLevel) ? parsedLevel : logLevel;
                 }
             }
-            ILogger loggerInstance = new NLogFileLogger($"{Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}\\IXVEVO\\IXVEVO Display Service", Settings.Default.fileName, logLevel, isLoglevelSet, "");
+            ILogger loggerInstance = new NLogFileLogger($"{Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}{Constants.LogPath}", Settings.Default.fileName, logLevel, isLoglevelSet, "");
             UnityContainer.RegisterInstance(loggerInstance);
             // Types with ContainerControlledLifetimeManager are singletons, so each *Instance
             // property returns the same object. VcpHandler and IToastHandler are registered
