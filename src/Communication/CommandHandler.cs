@@ -85,10 +85,10 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                             if (vcpHandler != null)
                             {
                                 var serialNumber = schedulerMessageSplit[0].Trim();
-                                var matchingMDtos = monitorDtos?.Where(x => x.SerialNumber == serialNumber).ToList();
-                                if (matchingMDtos.Any())
+                                var matchingMonitorDtos = monitorDtos?.Where(x => x.SerialNumber == serialNumber).ToList();
+                                if (matchingMonitorDtos.Any())
                                 {
-                                    var monitorDto = matchingMDtos.First();
+                                    var monitorDto = matchingMonitorDtos.First();
                                     if (vcpHandler.ExecuteSetVcp(vcpFunction, vcpValue,
                                        monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle))
                                     {
@@ -198,7 +198,6 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                     if (currentResolutionUidCollection.Count == 0)
                     {
                         logger.WriteLog(EventLevel.Error, "No display is available");
-                        var monitorDtos = new List<MonitorDto>(displayModel.MonitorDtoList);
                         foreach (var monitorDto in displayModel.MonitorDtoList)
                         {
                             monitorDto.DisplayStatus = DisplayStatus.NotConnected;
@@ -266,7 +265,6 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                 foreach (KeyValuePair<string, System.Windows.Forms.Screen> resUid in resUidColl)
                 {
                     logger.WriteLog(EventLevel.Informational, "#checking " + resUid.Key + ": " + resUid.Value.DeviceName);
-                    var monitorDtoList = new List<MonitorDto>(displayModel.MonitorDtoList);
                     foreach (var monitorDto in displayModel.MonitorDtoList)
                     {
                         if (!monitorDto.IsCheckedConnectionStatus)
@@ -330,9 +328,9 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                 var returnPacket = new List<byte>();
                 var header = new HeaderPacket
                 {
-                    PacketId = 1,
+                    PacketId = Helpers.Constants.InitPacketHeaderId,
                     CommandType = CommandType.Initialize,
-                    Version = 1,
+                    Version = Helpers.Constants.InitPacketHeaderVersion,
                     DataLength = (uint)payload.Length
                 };
 
@@ -432,7 +430,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
             {
                 PacketId = 2,
                 CommandType = CommandType.CommFromHostToServer,
-                Version = 1
+                Version = Helpers.Constants.InitPacketHeaderVersion
             };
 
             var returnPacket = new List<byte>();
@@ -468,7 +466,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
             {
                 PacketId = 2,
                 CommandType = CommandType.DataResult,
-                Version = 1
+                Version = Helpers.Constants.InitPacketHeaderVersion
             };
 
             var returnPacket = new List<byte>();
@@ -543,9 +541,9 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                 {
                     var headerPacket = new HeaderPacket
                     {
-                        PacketId = 1,
+                        PacketId = Helpers.Constants.InitPacketHeaderId,
                         CommandType = CommandType.DataResult,
-                        Version = 1
+                        Version = Helpers.Constants.InitPacketHeaderVersion
                     };
 
                     var packetParserEngine = new PacketParserEngine { DataResult = new DataResult { RequestType = DataRequestType.RequestFeatureAndSubFeatureData, FeatureValues = featureValueDtOs } };
@@ -711,7 +709,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
             var packetParserEngine = (PacketParserEngine)bytes.DeserializeFromStream();
             if (packetParserEngine.MessagePacket != null)
             {
-                retVal = toastHandler.PopupToast(packetParserEngine.MessagePacket.Message, "IXVEVO Display Service");
+                retVal = toastHandler.PopupToast(packetParserEngine.MessagePacket.Message, Helpers.Constants.ApplicationName);
             }
 
             var returnHeader = new HeaderPacket
@@ -722,8 +720,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
             };
 
             var returnPacketParserEngine = new PacketParserEngine { AckResponse = new AckResponse() };
-            const AckType ACK_TYPE = AckType.ClientMessage;
-            returnPacketParserEngine.AckResponse.AckType = ACK_TYPE;
+            returnPacketParserEngine.AckResponse.AckType = AckType.ClientMessage;
             returnPacketParserEngine.AckResponse.AckStatus = AckStatus.Failed;
             if (retVal)
             {
@@ -830,7 +827,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
             try
             {
                 logger.WriteLog(EventLevel.Verbose, "CommandHandler::GetMonitorBySerialnumber -Start");
-                var dtos = displayModel.MonitorDtoList.Cast<MonitorDto>().Where(monitor => serialNumber.Equals(monitor.SerialNumber))?.ToList();
+                var dtos = displayModel.MonitorDtoList.Where(monitor => serialNumber.Equals(monitor.SerialNumber))?.ToList();
                 if (dtos.Any())
                 {
                     monitorDto = dtos.First();
@@ -962,13 +959,13 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                                 {
                                     logger.WriteLog(EventLevel.Informational, "Theft enable action");
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_GUARD_TIMER, theftDeterrent.TheftActiveTime, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(200);
+                                    Thread.Sleep(Helpers.Constants.Twohundread);
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_LOWER_PIN, (int)theftDeterrent.LowPin, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(200);
+                                    Thread.Sleep(Helpers.Constants.Twohundread);
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_UPPER_PIN, (int)theftDeterrent.HighPin, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(200);
+                                    Thread.Sleep(Helpers.Constants.Twohundread);
                                     vcpHandler.ExecuteSetVcp(VcpFunction.THEFT_SELECT, (int)SubVcpFunction.THEFT_ON_852, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(500);
+                                    Thread.Sleep(Helpers.Constants.THEFTSLEEP);
                                     if (vcpHandler.ExecuteGetVcp(VcpFunction.THEFT_SELECT, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle, out int _, out bool _) == (int)SubVcpFunction.THEFT_ON_852)
                                     {
                                         logger.WriteLog(EventLevel.Informational, "Theft enabled...");
@@ -988,11 +985,11 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                                 {
                                     logger.WriteLog(EventLevel.Informational, "Theft disable action");
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_LOWER_PIN, (int)theftDeterrent.LowPin, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(200);
+                                    Thread.Sleep(Helpers.Constants.Twohundread);
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_UPPER_PIN, (int)theftDeterrent.HighPin, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(200);
+                                    Thread.Sleep(Helpers.Constants.Twohundread);
                                     vcpHandler.ExecuteSetVcp(VcpFunction.THEFT_SELECT, (int)SubVcpFunction.THEFT_OFF_851, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(500);
+                                    Thread.Sleep(Helpers.Constants.THEFTSLEEP);
                                     if (vcpHandler.ExecuteGetVcp(VcpFunction.THEFT_SELECT, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle, out int _, out bool _) == (int)SubVcpFunction.THEFT_OFF_851)
                                     {
                                         logger.WriteLog(EventLevel.Informational, "Theft disabled...");
@@ -1012,23 +1009,23 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                                     logger.WriteLog(EventLevel.Informational, "Theft Pin change");
                                     // No need to set Request Timer, while setting old pin for disable,Setting with empty timer value
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_LOWER_PIN, (int)theftDeterrent.OldLowPin, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(200);
+                                    Thread.Sleep(Helpers.Constants.Twohundread);
                                     vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_UPPER_PIN, (int)theftDeterrent.OldHighPin, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(200);
+                                    Thread.Sleep(Helpers.Constants.Twohundread);
                                     vcpHandler.ExecuteSetVcp(VcpFunction.THEFT_SELECT, (int)SubVcpFunction.THEFT_OFF_851, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                    Thread.Sleep(500);
+                                    Thread.Sleep(Helpers.Constants.THEFTSLEEP);
                                     if (vcpHandler.ExecuteGetVcp(VcpFunction.THEFT_SELECT, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle, out int _, out bool _) == (int)SubVcpFunction.THEFT_OFF_851)
                                     {
                                         logger.WriteLog(EventLevel.Informational, "Theft Pin Disabled with old pin...");
                                         // Setting new Theft pin and timer to moniter
                                         vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_GUARD_TIMER, theftDeterrent.TheftActiveTime, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                        Thread.Sleep(200);
+                                        Thread.Sleep(Helpers.Constants.Twohundread);
                                         vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_LOWER_PIN, (int)theftDeterrent.LowPin, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                        Thread.Sleep(200);
+                                        Thread.Sleep(Helpers.Constants.Twohundread);
                                         vcpHandler.ExecuteSetVcp(VcpFunction.SET_THEFT_UPPER_PIN, (int)theftDeterrent.HighPin, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                        Thread.Sleep(200);
+                                        Thread.Sleep(Helpers.Constants.Twohundread);
                                         vcpHandler.ExecuteSetVcp(VcpFunction.THEFT_SELECT, (int)SubVcpFunction.THEFT_ON_852, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle);
-                                        Thread.Sleep(500);
+                                        Thread.Sleep(Helpers.Constants.THEFTSLEEP);
                                         if (vcpHandler.ExecuteGetVcp(VcpFunction.THEFT_SELECT, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle, out int _, out bool _) == (int)SubVcpFunction.THEFT_ON_852)
                                         {
                                             logger.WriteLog(EventLevel.Informational, " Theft Enabled with New pin, Pin change Success...");
@@ -1135,7 +1132,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
         {
             if (commandList.Where(x => x.CommandId == (ushort)VcpFunction.LOGO_SELECTION).Any())
             {
-                Thread.Sleep(5000);
+                Thread.Sleep(Helpers.Constants.Fivesec);
                 UnityManager.ServerConnectionHandlerInstance.SendMonitorDto(true);
             }
         }
@@ -1166,8 +1163,8 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                     }
                     else
                     {
-                        var returnValue = vcpHandler.ExecuteGetVcp(vcpFunction, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle, out int _, out bool OK);
-                        if (OK)
+                        var returnValue = vcpHandler.ExecuteGetVcp(vcpFunction, monitorDto.IsHpManufactured, monitorDto.ProductNameDescription, monitorDto.MonitorHandle, out int _, out bool isRead);
+                        if (isRead)
                         {
                             command.Value = ((uint)returnValue);
                             command.CommandStatus = CommandStatus.Success;
@@ -1247,7 +1244,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                 {
                     logger.WriteLog(EventLevel.Informational, string.Format("SetFeature - DisplayHandle = {0} vcpHexValue ={1} value ={2}", monitorDto.MonitorHandle, command.VcpCode, command.Value));
                     returnVal = WinApi.SetVCPFeature(monitorDto.MonitorHandle, command.VcpCode, Convert.ToInt32(command.Value)) && returnVal;
-                    Thread.Sleep(200);
+                    Thread.Sleep(Helpers.Constants.Twohundread);
                     vcpFeature = MonitorHandler.GetVcpFeature(monitorDto.MonitorHandle, command.VcpCode);
                     command.CommandStatus = ((long?)vcpFeature?.CurrentValue == command.Value) ? CommandStatus.Success : CommandStatus.Failed;
                 }
@@ -1274,7 +1271,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                 int min = Convert.ToInt32(schedulerDto.StartTime.ToString("mm"));
                 int vcpscheduleHour = Convert.ToInt32(DateTime.Now.ToString("HH"));
                 int vcpscheduleMin = Convert.ToInt32(DateTime.Now.ToString("mm"));
-                if ((int)schedulerDto.PowerOption == (int)SchedulerAction.PowerOff)
+                if (schedulerDto.PowerOption == SchedulerAction.PowerOff)
                 {
                     logger.WriteLog(EventLevel.Informational, "CommandHandler::SetSchedulerInMonitor - Setting power off scheduler");
                     ExecuteSetVcp(VcpFunction.POWER_ON_HOUR, (int)SubVcpFunction.POWER_ON_HOURS_963, monitorDto); // POWER_ON_HOURS_963,
