@@ -78,7 +78,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
             regPath = Properties.Settings.Default.registryPath;
             if (string.IsNullOrEmpty(regPath))
             {
-                regPath = "SOFTWARE\\IXVEVO\\DisplayService";
+                regPath = Helpers.Constants.AppRegPath;
             }
             // The order of these four calls matters. LoadDisplays fills MonitorModelSet. The
             // backlight read needs the handles that set provides. Registry saving needs the serial
@@ -263,7 +263,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                 {
                     if (ip.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip.Address))
                     {
-                        if (ni.Name.Contains("Ethernet"))
+                        if (ni.Name.Contains(Helpers.Constants.Ethernet))
                         {
                             ethernetIP = ip.Address.ToString();
                             return ethernetIP;
@@ -742,7 +742,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         {
             var videoOutput = new Dictionary<string, uint>();
             // Waits 3 s before querying. This adds 3 s to every construction.
-            Thread.Sleep(3000);
+            Thread.Sleep(Helpers.Constants.ThreeSec);
             try
             {
                 // Query for all the monitors (desktop and non desktop) from wmi database
@@ -752,7 +752,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                 {
                     using var wmiItem = getItems;
                     string[] deviceDetailKeys = null;
-                    var instanceName = getItems.Properties["InstanceName"].Value.ToString();
+                    var instanceName = getItems.Properties[Helpers.Constants.InstanceName].Value.ToString();
                     var videoOutputTech = Convert.ToUInt32(getItems.Properties["VideoOutputTechnology"].Value);
                     if ((!string.IsNullOrEmpty(instanceName.ToString())) && (!string.IsNullOrEmpty(videoOutputTech.ToString())) && ((videoOutputTech != 0x80000000) && (videoOutputTech != 11)))
                     {
@@ -895,7 +895,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                                 if (string.IsNullOrEmpty(monitor.UserFriendlyName) || monitor.UserFriendlyName == "")
                                 {
                                     logger.WriteLog(EventLevel.Informational, "Edid is failing assigning genricpnp as Monitor model UserFriendlyName: " + monitor.SerialNumber);
-                                    monitor.UserFriendlyName = "Generic PnP Monitor";
+                                    monitor.UserFriendlyName = Helpers.Constants.GenericPnP;
                                 }
                             }
                             else
@@ -916,7 +916,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                         }
                         if (string.IsNullOrEmpty(monitor.UserFriendlyName) || monitor.UserFriendlyName == "")
                         {
-                            monitor.UserFriendlyName = "Generic PnP Monitor";
+                            monitor.UserFriendlyName = Helpers.Constants.GenericPnP;
                             logger.WriteLog(EventLevel.Informational, "Edid is failing assigning genricpnp as Monitor model UserFriendlyName: " + monitor.SerialNumber);
                         }
                         
@@ -946,7 +946,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                             if (string.IsNullOrEmpty(monitor.CapabilityString))
                             {
                                 logger.WriteLog(EventLevel.Informational, "Capability string is null");
-                                Thread.Sleep(1000);
+                                Thread.Sleep(Helpers.Constants.Onesec);
                                 continue;
                             }
                             break;
@@ -1030,7 +1030,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                     RegistryHandler.Write(eachMonitor.SerialNumber, "SCREENSIZE", eachMonitor.ScreenSize,regPath);
                     RegistryHandler.Write(eachMonitor.SerialNumber, "CONNECTIONTYPE", eachMonitor.ConnectionType,regPath);
                 }
-                RegistryHandler.WriteBaseKey("FWUPDATEHANDLE", "True",regPath);
+                RegistryHandler.WriteBaseKey(Helpers.Constants.RegistryFirmwareUpdateHandle, Helpers.Constants.RegistryFirmwareUpdateHandleTrueValue,regPath);
             }
             catch (Exception exp)
             {
@@ -1958,29 +1958,29 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         {
             try
             {
-                var indexOfTypeTag = capabilityString.IndexOf("type", StringComparison.Ordinal);
-                var indexOfProtTag = capabilityString.IndexOf("prot", StringComparison.Ordinal);
-                var indexOfCmdsTag = capabilityString.IndexOf("cmds", StringComparison.Ordinal);
-                var indexOfVcpTag = capabilityString.IndexOf("vcp", StringComparison.Ordinal);
-                var indexOfModelTag = capabilityString.IndexOf("model", StringComparison.Ordinal);
-                var indexOfMccsTag = capabilityString.IndexOf("mccs_ver", StringComparison.Ordinal);
-                var indexOfWindowTag = capabilityString.IndexOf("window", StringComparison.Ordinal);
+                var indexOfTypeTag = capabilityString.IndexOf(Helpers.Constants.TypeStart, StringComparison.Ordinal);
+                var indexOfProtTag = capabilityString.IndexOf(Helpers.Constants.ProtStart, StringComparison.Ordinal);
+                var indexOfCmdsTag = capabilityString.IndexOf(Helpers.Constants.CmdsStart, StringComparison.Ordinal);
+                var indexOfVcpTag = capabilityString.IndexOf(Helpers.Constants.VcpStart, StringComparison.Ordinal);
+                var indexOfModelTag = capabilityString.IndexOf(Helpers.Constants.ModelStart, StringComparison.Ordinal);
+                var indexOfMccsTag = capabilityString.IndexOf(Helpers.Constants.MccsVersStart, StringComparison.Ordinal);
+                var indexOfWindowTag = capabilityString.IndexOf(Helpers.Constants.WindowStart, StringComparison.Ordinal);
                 // "vcpname" also contains "vcp". If "vcpname" comes earlier than the vcp group,
                 // IndexOf("vcp") finds it instead.
-                var indexOfVcpNameTag = capabilityString.IndexOf("vcpname", StringComparison.Ordinal);
-                var indexOfMswhqlTag = capabilityString.IndexOf("mswhql", StringComparison.Ordinal);
+                var indexOfVcpNameTag = capabilityString.IndexOf(Helpers.Constants.VcpNameStart, StringComparison.Ordinal);
+                var indexOfMswhqlTag = capabilityString.IndexOf(Helpers.Constants.MswhqlStart, StringComparison.Ordinal);
 
                 var tagsOrderByIndex = new Dictionary<string, int>()
                 {
-                    {"type", indexOfTypeTag},
-                    {"prot", indexOfProtTag},
-                    {"cmds", indexOfCmdsTag},
-                    {"vcp", indexOfVcpTag},
-                    {"model", indexOfModelTag},
-                    {"mccs_ver", indexOfMccsTag},
-                    {"window", indexOfWindowTag},
-                    {"vcpname", indexOfVcpNameTag},
-                    {"mswhql", indexOfMswhqlTag}
+                    {Helpers.Constants.TypeStart, indexOfTypeTag},
+                    {Helpers.Constants.ProtStart, indexOfProtTag},
+                    {Helpers.Constants.CmdsStart, indexOfCmdsTag},
+                    {Helpers.Constants.VcpStart, indexOfVcpTag},
+                    {Helpers.Constants.ModelStart, indexOfModelTag},
+                    {Helpers.Constants.MccsVersStart, indexOfMccsTag},
+                    {Helpers.Constants.WindowStart, indexOfWindowTag},
+                    {Helpers.Constants.VcpNameStart, indexOfVcpNameTag},
+                    {Helpers.Constants.MswhqlStart, indexOfMswhqlTag}
                 }.OrderBy(x => x.Value);
 
                 var loopEnded = false;
@@ -1994,7 +1994,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                         break;
                     }
 
-                    if (pair.Key.Equals("vcp"))
+                    if (pair.Key.Equals(Helpers.Constants.VcpStart))
                     {
                         loopEnded = true;
                     }
@@ -2140,7 +2140,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                         break;
                     }
                     logger.WriteLog(EventLevel.Informational, $"Retrying DDC check....");
-                    Thread.Sleep(3000);
+                    Thread.Sleep(Helpers.Constants.ThreeSec);
                     //Check DDC, second time.
                     UnityManager.VcpHandlerInstance.ExecuteGetVcp(VcpFunction.TV_BRIGHTNESS,
                    monitor.IsHpManufactured, monitor.ProductNameDescription, monitor.MonitorHandle, out var _, out var mgetStatus1);
