@@ -457,19 +457,19 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                         if (!(string.IsNullOrEmpty(displayDevice.DeviceName.ToString())
                               && string.IsNullOrEmpty(displayDevice.DeviceID.ToString())))
                         {
-                            string[] strArray = null;
+                            string[] instanceIdParts = null;
                             Screen displayResolution = GetDisplayResolution(displayDevice.DeviceName);
                             if (displayDevice.DeviceID.Contains("#") && displayDevice.DeviceID.Contains("&"))
                             {
-                                var str = displayDevice.DeviceID.Split('#');
-                                strArray = str[2].Split('&');
+                                var deviceIdParts = displayDevice.DeviceID.Split('#');
+                                instanceIdParts = deviceIdParts[2].Split('&');
                             }
 
-                            if (strArray != null && (!uidResolutionCollection.ContainsKey(strArray[3]))
+                            if (instanceIdParts != null && (!uidResolutionCollection.ContainsKey(instanceIdParts[3]))
                                               && !displayDevice.DeviceID.Contains("Default_Monitor"))
                             {
-                                uidResolutionCollection.Add(strArray[3], displayResolution);
-                                logger.WriteLog(EventLevel.Informational, strArray[3]);
+                                uidResolutionCollection.Add(instanceIdParts[3], displayResolution);
+                                logger.WriteLog(EventLevel.Informational, instanceIdParts[3]);
                             }
 
                             // The structure is reset with a fresh cb before the next enumeration
@@ -524,7 +524,6 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
 
             foreach (DisplayConfigPathInfo path in pathArray)
             {
-                var originalPath = path;
                 var sourceName = new DisplayconfigSourceDeviceName
                 {
                     header =
@@ -533,8 +532,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                     }
                 };
                 sourceName.header.size = (uint)Marshal.SizeOf(sourceName);
-                sourceName.header.adapterId = originalPath.sourceInfo.adapterId;
-                sourceName.header.id = originalPath.sourceInfo.id;
+                sourceName.header.adapterId = path.sourceInfo.adapterId;
+                sourceName.header.id = path.sourceInfo.id;
 
                 status = WinApi.DisplayConfigGetDeviceInfo(ref sourceName);
 
@@ -547,8 +546,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                     {
                         type = DisplayconfigDeviceInfoType.DISPLAYCONFIG_DEVICE_INFO_GET_TARGET_NAME,
                         size = (uint)Marshal.SizeOf(typeof(DisplayconfigTargetDeviceName)),
-                        adapterId = originalPath.sourceInfo.adapterId,
-                        id = originalPath.targetInfo.id
+                        adapterId = path.sourceInfo.adapterId,
+                        id = path.targetInfo.id
                     }
                 };
 
@@ -556,7 +555,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                 monitorFriendlyName = targetName.monitorFriendlyDeviceName;
                 // This output technology value marks an internal connection. connectionType is
                 // then set to 1, but ConstructDisplayModel ignores it.
-                if ((int)originalPath.targetInfo.outputTechnology == unchecked((int)0x80000000))
+                if ((int)path.targetInfo.outputTechnology == unchecked((int)0x80000000))
                 {
                     connectionType = 1;
                 }
@@ -619,16 +618,14 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                     WinApi.EnumDisplayDevices(nameOfDevice, monitorId, ref displayDevice, 1);
                     ++monitorId)
                 {
-                    var monitorInfoEx1 = new MonitorInfoEx();
                     // MonitorInfoEx is a struct, so this assignment copies it. Changing DeviceName
                     // here leaves monitorInfoEx unchanged.
-                    monitorInfoEx1 = monitorInfoEx;
-                    monitorInfoEx1.DeviceName = displayDevice.DeviceName;
-                    var deviceID = displayDevice.DeviceID;
-                    var uid = GetUidFromDeviceId(deviceID);
+                    var duplicateMonitorInfoEx = monitorInfoEx;
+                    duplicateMonitorInfoEx.DeviceName = displayDevice.DeviceName;
+                    var uid = GetUidFromDeviceId(displayDevice.DeviceID);
                     logger.WriteLog(EventLevel.Informational, "Duplicate mode #Adding to monitorInfos - " + displayDevice.DeviceName+" UID:"+uid);
                     if (!string.IsNullOrEmpty(uid))
-                        _monitorInfos.Add(new MonitorInfoWithHandle(hMonitor, monitorInfoEx1, displayDevice.DeviceString, uid));
+                        _monitorInfos.Add(new MonitorInfoWithHandle(hMonitor, duplicateMonitorInfoEx, displayDevice.DeviceString, uid));
                 }
             }
             else
@@ -649,8 +646,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                     if (!CheckMonitorInfos(displayDevice.DeviceName))
                     {
                         monitorInfoEx.DeviceName = displayDevice.DeviceName;
-                        var deviceID = displayDevice.DeviceID;
-                        var uid = GetUidFromDeviceId(deviceID);
+                        var uid = GetUidFromDeviceId(displayDevice.DeviceID);
                         logger.WriteLog(EventLevel.Informational, "1st caseExtented_ShowOnly1_2#Adding to monitorInfos - Name :" + monitorInfoEx.DeviceName + " UID:" + uid);
                         if (!string.IsNullOrEmpty(uid))
                             _monitorInfos.Add(new MonitorInfoWithHandle(hMonitor, monitorInfoEx, displayDevice.DeviceString, uid));
@@ -670,9 +666,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                             {
                                 if (displayIDs[key].DeviceName == displayDevice.DeviceName)
                                 {
-                                    var deviceID = displayDevice.DeviceID;
                                     monitorInfoEx.DeviceName = displayDevice.DeviceName;
-                                    var uid = GetUidFromDeviceId(deviceID);
+                                    var uid = GetUidFromDeviceId(displayDevice.DeviceID);
                                     if (!string.IsNullOrEmpty(uid))
                                         _monitorInfos.Add(new MonitorInfoWithHandle(hMonitor, monitorInfoEx, displayDevice.DeviceString, uid));
                                     break;
@@ -680,8 +675,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                                 if (DisplayMode == DisplayConfigTopologyId.DISPLAYCONFIG_TOPOLOGY_EXTERNAL)
                                 {
                                     monitorInfoEx.DeviceName = displayIDs[key].DeviceName;
-                                    var deviceID = key;
-                                    var uid = GetUidFromDeviceId(deviceID);
+                                    var uid = GetUidFromDeviceId(key);
                                     logger.WriteLog(EventLevel.Informational, "currentDisplayMode = External (show only2) ###Adding to monitorInfos - Name :" + monitorInfoEx.DeviceName + " UID:" + uid);
                                     if (!string.IsNullOrEmpty(uid))
                                         _monitorInfos.Add(new MonitorInfoWithHandle(hMonitor, monitorInfoEx, displayDevice.DeviceString, uid));
@@ -704,11 +698,11 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         {
             if (deviceId.Contains("#") && deviceId.Contains("&"))
             {
-                var str = deviceId.Split('#');
-                var strArray = str[2].Split('&');
-                if (strArray != null)
+                var deviceIdParts = deviceId.Split('#');
+                var instanceIdParts = deviceIdParts[2].Split('&');
+                if (instanceIdParts != null)
                 {
-                    return strArray[3];
+                    return instanceIdParts[3];
                 }
             }
             return String.Empty;
@@ -748,12 +742,12 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                 // Query for all the monitors (desktop and non desktop) from wmi database
                 using var wmiQuery = new ManagementObjectSearcher(@"root\WMI", "SELECT InstanceName, VideoOutputTechnology FROM WmiMonitorConnectionParams");
                 using var wmiResults = wmiQuery.Get();
-                foreach (var getItems in wmiResults)
+                foreach (var wmiObject in wmiResults)
                 {
-                    using var wmiItem = getItems;
+                    using var wmiItem = wmiObject;
                     string[] deviceDetailKeys = null;
-                    var instanceName = getItems.Properties[Helpers.Constants.InstanceName].Value.ToString();
-                    var videoOutputTech = Convert.ToUInt32(getItems.Properties["VideoOutputTechnology"].Value);
+                    var instanceName = wmiItem.Properties[Helpers.Constants.InstanceName].Value.ToString();
+                    var videoOutputTech = Convert.ToUInt32(wmiItem.Properties["VideoOutputTechnology"].Value);
                     if ((!string.IsNullOrEmpty(instanceName.ToString())) && (!string.IsNullOrEmpty(videoOutputTech.ToString())) && ((videoOutputTech != 0x80000000) && (videoOutputTech != 11)))
                     {
                         if (instanceName.Contains("&"))
@@ -769,10 +763,10 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                             var uid = deviceDetailKeys[3]; // Unique ID of monitor
                             if (uid.Contains('_'))
                             {
-                                var handle = uid.Split('_');
-                                if (handle[0] != null)
+                                var uidParts = uid.Split('_');
+                                if (uidParts[0] != null)
                                 {
-                                    uid = handle[0];
+                                    uid = uidParts[0];
                                 }
                             }
                             // Only the first instance of each trimmed uid is kept.
@@ -828,9 +822,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                         monitor.HostIpAddress = HostDataDetails.IpAddress;
                         monitor.MachineName = HostDataDetails.MachineName;
                         monitor.DomainName = HostDataDetails.DomainName;
-                        var monitorFriendlyName = string.Empty;
-                        var connectionType = 0;
-                        GetMonitorFriendlyName(monitor.DeviceName, out monitorFriendlyName, out connectionType);
+                        GetMonitorFriendlyName(monitor.DeviceName, out var monitorFriendlyName, out _);
                         if (!string.IsNullOrEmpty(monitorFriendlyName))
                         {
                             monitor.UserFriendlyName = monitorFriendlyName;
@@ -930,8 +922,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                 
 
                 // This is a fresh copy, so a model removed by CheckDdcWorking is not retried here.
-                var monitorModels1 = new List<MonitorModel>(MonitorModelSet);
-                foreach (var monitor in monitorModels1)
+                var remainingModels = new List<MonitorModel>(MonitorModelSet);
+                foreach (var monitor in remainingModels)
                 {
                     if (monitorModelUid.Equals((monitor.Uid)))
                     {
@@ -1089,11 +1081,10 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                         monitordto.PartNumber = model.PartNumber;
                         if (string.IsNullOrEmpty(model.PartNumber))
                         {
-                            var readStringValueOfVcp = UnityManager.VcpHandlerInstance.ReadStringValueOfVcp((VcpFunction)VcpCommandCollection.DISPLAY_PART_NUMBER, model.IsHpManufactured, model.ProductNameDescription, model.MonitorHandle);
-                            monitordto.PartNumber = readStringValueOfVcp.Result;
+                            monitordto.PartNumber = UnityManager.VcpHandlerInstance.ReadStringValueOfVcp((VcpFunction)VcpCommandCollection.DISPLAY_PART_NUMBER, model.IsHpManufactured, model.ProductNameDescription, model.MonitorHandle).Result;
                         }
 
-                        monitordto.DisplayStatus = (IXVEVO.Displays.Enum.DisplayStatus)(int)model.DisplayStatus;
+                        monitordto.DisplayStatus = (DisplayStatus)model.DisplayStatus;
                         logger.WriteLog(EventLevel.Informational, $"{monitordto.DeviceName} display status = {monitordto.DisplayStatus}");
                         monitordto.DscString = model.DscString;
                         monitordto.IsHpManufactured = model.IsHpManufactured;
@@ -1214,15 +1205,15 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         /// Does not null-check the handler, unlike GetVcpValues. A missing handler throws
         /// NullReferenceException, which reaches the caller's catch.
         /// </summary>
-        private FeatureType GetFeatureType(VcpFunction vCpFunction, bool isHPDisplay, string productNameDescription)
+        private FeatureType GetFeatureType(VcpFunction vcpFunction, bool isHPDisplay, string productNameDescription)
         {
-            var ref1 = false;
+            var isFound = false;
             var featureType = default(FeatureType);
 
             byte vcpByte = 0;
             byte subVcpByte = 0;
             var instanceDllManager = UnityManager.DllLoaderInstance.GetClassInstance(isHPDisplay, productNameDescription);
-            instanceDllManager.GetHexValueOfVcpFunction(vCpFunction, ref ref1, ref featureType, ref vcpByte,
+            instanceDllManager.GetHexValueOfVcpFunction(vcpFunction, ref isFound, ref featureType, ref vcpByte,
                 ref subVcpByte);
             return featureType;
         }
@@ -1594,39 +1585,39 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
             try
             {
                 var beyondFirstPairDataList = new Dictionary<string, string>();
-                for (var strLength = 0; strLength < vcp.Length; strLength++)
+                for (var index = 0; index < vcp.Length; index++)
                 {
-                    var minusLeftBraces = 0;
-                    var minusRightBrace = 0;
+                    var leftBraceCount = 0;
+                    var rightBraceCount = 0;
                     var leftRightComplete = false;
-                    if (vcp[strLength] == '(')
+                    if (vcp[index] == '(')
                     {
-                        var firstChar = vcp[strLength - 2];
-                        var secondChar = vcp[strLength - 1];
+                        var firstChar = vcp[index - 2];
+                        var secondChar = vcp[index - 1];
                         var beyondFirstPairData = new StringBuilder();
                         beyondFirstPairData.Append(firstChar);
                         beyondFirstPairData.Append(secondChar);
-                        for (var start = strLength; start < vcp.Length; start++)
+                        for (var start = index; start < vcp.Length; start++)
                         {
-                            // strLength advances together with start, so the outer scan resumes
+                            // index advances together with start, so the outer scan resumes
                             // after the group. Nested groups are not mapped at this level.
-                            strLength++;
+                            index++;
                             if (vcp[start] == ')')
                             {
-                                minusRightBrace++;
+                                rightBraceCount++;
                                 beyondFirstPairData.Append(vcp[start]);
                             }
                             else
                             {
                                 if (vcp[start] == '(')
                                 {
-                                    minusLeftBraces++;
+                                    leftBraceCount++;
                                     leftRightComplete = true;
                                 }
                                 beyondFirstPairData.Append(vcp[start]);
                             }
 
-                            if (minusLeftBraces == minusRightBrace && leftRightComplete)
+                            if (leftBraceCount == rightBraceCount && leftRightComplete)
                             {
                                 var key = beyondFirstPairData[0] + beyondFirstPairData[1].ToString();
                                 if (beyondFirstPairDataList.ContainsKey(key))
@@ -1654,8 +1645,7 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         /// </summary>
         public bool CheckManufatcur(string manufacture)
         {
-            var monitorManufacturer = new List<string>();
-            monitorManufacturer = Properties.Settings.Default.Manufacture.Split(',').ToList();
+            var monitorManufacturer = Properties.Settings.Default.Manufacture.Split(',').ToList();
             return monitorManufacturer.Contains(manufacture);
         }
         /// <summary>
@@ -2038,23 +2028,23 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                 vcpSubVcpV2 = null;
                 vcpSubVcpV1 = null;
                 var manufacturer = model.Manufacturer;
-                var capStr1 = Regex.Replace(model.CapabilityString, @"\s", "");
-                var vcpData = GetVcpString(capStr1);
+                var capabilityString = Regex.Replace(model.CapabilityString, @"\s", "");
+                var vcpData = GetVcpString(capabilityString);
 
                 if (string.IsNullOrEmpty(vcpData))
                 {
                     throw new Exception();
                 }
                 var vcpBeyondBraceData = Regex.Replace(vcpData, @"\s", "");
-                var flag = false;
+                var hasNestedGroups = false;
                 // Matches a code whose group contains at least one nested group, for example
                 // "60(0F(01 02))" with the spaces removed. Any such match marks the monitor as
                 // non-legacy.
-                var regexpression = "([A-Fa-f0-9]{2}\\(([A-Fa-f0-9]+\\([A-Fa-f0-9]+\\))+[A-Fa-f0-9]*\\))";
-                var matches = Regex.Matches(vcpBeyondBraceData, regexpression);
+                var nestedGroupPattern = "([A-Fa-f0-9]{2}\\(([A-Fa-f0-9]+\\([A-Fa-f0-9]+\\))+[A-Fa-f0-9]*\\))";
+                var matches = Regex.Matches(vcpBeyondBraceData, nestedGroupPattern);
                 if (matches != null && matches.Count > 0)
                 {
-                    flag = true;
+                    hasNestedGroups = true;
                     model.IsLegacy = false;
                 }
                 else
@@ -2074,21 +2064,20 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                 logger.WriteLog(EventLevel.Informational, "Manufacturer: " + manufacturer + " ProductNameDescription: " + model.ProductNameDescription);
                 // Only IXVEVO monitors with nested groups get the V2 map; every other monitor,
                 // nested groups or not, gets the V1 map.
-                if (model.IsHpManufactured && flag)
+                if (model.IsHpManufactured && hasNestedGroups)
                 {
                     var vcpHandler = new VcpHandler(UnityManager.DllLoaderInstance, logger);
-                    var versionValue = 0;
-                    versionValue = vcpHandler.ExecuteGetVcp(VcpFunction.DISPLAY_VENDOR_MODEL_VERSION,
+                    var versionValue = vcpHandler.ExecuteGetVcp(VcpFunction.DISPLAY_VENDOR_MODEL_VERSION,
                 model.IsHpManufactured, model.ProductNameDescription, model.MonitorHandle, out int _, out bool _);
                     // Values from 1 to 9998 are treated as a version. The low byte is the minor
                     // number and the second byte is the major number, so 0x0102 gives 1.2.
                     if ((versionValue < 9999) && (versionValue != 0))
                     {
                         logger.WriteLog(EventLevel.Informational, $"Reg exp version success: {versionValue}");
-                        var b1 = BitConverter.GetBytes(versionValue);
-                        if (b1.Length >= 1)
+                        var versionBytes = BitConverter.GetBytes(versionValue);
+                        if (versionBytes.Length >= 1)
                         {
-                            model.VcpVersion = new Version(b1[1], b1[0]);
+                            model.VcpVersion = new Version(versionBytes[1], versionBytes[0]);
                             logger.WriteLog(EventLevel.Informational, $"New VCP model found, Version No:{model.VcpVersion.Major}.{model.VcpVersion.Minor}");
                         }
                     }
@@ -2132,8 +2121,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
 
                     //Check DDC straightforward
                     UnityManager.VcpHandlerInstance.ExecuteGetVcp(VcpFunction.TV_BRIGHTNESS,
-                monitor.IsHpManufactured, monitor.ProductNameDescription, monitor.MonitorHandle, out var _, out var mgetStatus);
-                    monitor.IsDdcWorking = mgetStatus;
+                monitor.IsHpManufactured, monitor.ProductNameDescription, monitor.MonitorHandle, out var _, out var firstReadOk);
+                    monitor.IsDdcWorking = firstReadOk;
                     logger.WriteLog(EventLevel.Informational, $"{monitor.ProductNameDescription} # DDC is Working :{monitor.IsDdcWorking}");
                     if (monitor.IsDdcWorking)
                     {
@@ -2143,8 +2132,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
                     Thread.Sleep(Helpers.Constants.ThreeSec);
                     //Check DDC, second time.
                     UnityManager.VcpHandlerInstance.ExecuteGetVcp(VcpFunction.TV_BRIGHTNESS,
-                   monitor.IsHpManufactured, monitor.ProductNameDescription, monitor.MonitorHandle, out var _, out var mgetStatus1);
-                    monitor.IsDdcWorking = mgetStatus1;
+                   monitor.IsHpManufactured, monitor.ProductNameDescription, monitor.MonitorHandle, out var _, out var secondReadOk);
+                    monitor.IsDdcWorking = secondReadOk;
                     logger.WriteLog(EventLevel.Informational, $"{monitor.ProductNameDescription}## DDC is Working :{monitor.IsDdcWorking}");
                     if (monitor.IsDdcWorking)
                     {
