@@ -71,9 +71,9 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         {
             foreach (var window in System.Windows.Application.Current.Windows)
             {
-                if (window is MainWindow win1)
+                if (window is MainWindow mainWindow)
                 {
-                    WinApi.RegisterPowerSettingNotification(new WindowInteropHelper(win1).Handle,
+                    WinApi.RegisterPowerSettingNotification(new WindowInteropHelper(mainWindow).Handle,
                                                              ref guidLidSwitchStateChange,
                                                              PowerNotificationFlags.DEVICE_NOTIFY_WINDOW_HANDLE);
                     break;

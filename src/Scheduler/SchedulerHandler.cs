@@ -130,12 +130,12 @@ namespace IXVEVO.Landarex.Host.Agent.Scheduler
                     //// Regular expression to search for task name with partial name for all tasks.
                     var regex = new Regex($"({Constants.SchedulerTaskName}{schedulerUniqueName})");
                     //// For deleting all tasks, just iterate and delete tasks with same name
-                    foreach (var predictedTask in taskService.RootFolder.GetTasks(regex))
+                    foreach (var matchedTask in taskService.RootFolder.GetTasks(regex))
                     {
                         // Status is true only when at least one task was deleted; no match, or an
                         // exception partway through, gives false even if some tasks were already
                         // removed.
-                        taskService.RootFolder.DeleteTask(predictedTask.Name);
+                        taskService.RootFolder.DeleteTask(matchedTask.Name);
                         status = true;
                     }
                 }
@@ -168,9 +168,9 @@ namespace IXVEVO.Landarex.Host.Agent.Scheduler
                     //// Regular expression to search for task name with partial name for all tasks.
                     var regex = new Regex($"({schedulerUniqueName})");
                     //// For deleting all tasks, just iterate and delete tasks with same name
-                    foreach (var predictedTask in taskService.RootFolder.GetTasks(regex))
+                    foreach (var matchedTask in taskService.RootFolder.GetTasks(regex))
                     {
-                        taskService.RootFolder.DeleteTask(predictedTask.Name);
+                        taskService.RootFolder.DeleteTask(matchedTask.Name);
                         status = true;
                     }
                 }
@@ -438,27 +438,27 @@ namespace IXVEVO.Landarex.Host.Agent.Scheduler
                 {
                     //// Regular expression to search for task name with partial name for all tasks.
                     var regex = new Regex($"({partialNameForSearch})");
-                    foreach (var predictedTask in taskService.RootFolder.GetTasks(regex))
+                    foreach (var matchedTask in taskService.RootFolder.GetTasks(regex))
                     {
                         // MinValue means the task has no next run; otherwise it is queued when it
                         // runs within the next PriorMonitorOffNotificationMin minutes, and a past
                         // run time also qualifies.
-                        if (predictedTask.NextRunTime != DateTime.MinValue &&
-                            predictedTask.NextRunTime <= DateTime.Now.AddMinutes(Constants.PriorMonitorOffNotificationMin))
+                        if (matchedTask.NextRunTime != DateTime.MinValue &&
+                            matchedTask.NextRunTime <= DateTime.Now.AddMinutes(Constants.PriorMonitorOffNotificationMin))
                         {
                             // Without this check the same task would be added, and its notice
                             // sent, on every poll until it runs.
-                            if (IsTaskExistInCollection(predictedTask.Name))
+                            if (IsTaskExistInCollection(matchedTask.Name))
                             {
                                 continue;
                             }
 
-                            var schedulerData = new SchedulerData { SchedulerName = predictedTask.Name };
-                            var actionData = GetValuesFromTaskAction(predictedTask.Definition.Actions);
+                            var schedulerData = new SchedulerData { SchedulerName = matchedTask.Name };
+                            var actionData = GetValuesFromTaskAction(matchedTask.Definition.Actions);
                             schedulerData.SerialNumber = actionData.Item3;
                             schedulerData.OccursValue = actionData.Item1;
                             schedulerData.SchedulerMode = actionData.Item2;
-                            schedulerData.NextRunTime = predictedTask.NextRunTime;
+                            schedulerData.NextRunTime = matchedTask.NextRunTime;
                             AddToCollection(schedulerData);
                             logger.WriteLog(EventLevel.Informational, 
                                 "SchedulerHandler::FillTaskCollection - Added task to notify collection Task: " + schedulerData.SchedulerName);
@@ -466,16 +466,16 @@ namespace IXVEVO.Landarex.Host.Agent.Scheduler
                         else
                         {
                             //// To notify to UI that scheduler already executed once, so it ll be disabled and need a refresh to get new signal file.
-                            if (!predictedTask.Enabled && (predictedTask.NextRunTime == DateTime.MinValue) && !IsTaskExistInExpiredCollection(predictedTask.Name))
+                            if (!matchedTask.Enabled && (matchedTask.NextRunTime == DateTime.MinValue) && !IsTaskExistInExpiredCollection(matchedTask.Name))
                             {
                                 logger.WriteLog(EventLevel.Informational, 
-                                    "SchedulerHandler::FillTaskCollection - Expired task for the monitor scheduler, Task: " + predictedTask.Name);
-                                var schedulerData = new SchedulerData { SchedulerName = predictedTask.Name };
-                                var actionData = GetValuesFromTaskAction(predictedTask.Definition.Actions);
+                                    "SchedulerHandler::FillTaskCollection - Expired task for the monitor scheduler, Task: " + matchedTask.Name);
+                                var schedulerData = new SchedulerData { SchedulerName = matchedTask.Name };
+                                var actionData = GetValuesFromTaskAction(matchedTask.Definition.Actions);
                                 schedulerData.SerialNumber = actionData.Item3;
                                 schedulerData.OccursValue = actionData.Item1;
                                 schedulerData.SchedulerMode = actionData.Item2;
-                                schedulerData.NextRunTime = predictedTask.NextRunTime;
+                                schedulerData.NextRunTime = matchedTask.NextRunTime;
                                 AddToExpiredCollection(schedulerData);
                                 logger.WriteLog(EventLevel.Informational,
                                     "SchedulerHandler::FillTaskCollection - Added task to expired collection Task: " + schedulerData.SchedulerName);
