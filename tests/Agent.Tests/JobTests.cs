@@ -26,7 +26,7 @@ using Microsoft.Win32.TaskScheduler;
 using Xunit;
 using static AgentFixture;
 
-/// <summary>One test a job of shared/jobs.md, through the agent as MainWindow joins it.</summary>
+/// <summary>One test a job of the agent, through the agent as MainWindow joins it.</summary>
 [Collection("Agent")]
 public class JobTests
 {
@@ -53,7 +53,7 @@ public class JobTests
     internal static Task FindTask(string name) => new TaskService().RootFolder.GetTasks(new Regex(name)).FirstOrDefault();
 
     [Fact]
-    public void Job01_Start_TakesTheLogLevelFromTheRegistry()
+    public void Start_TakesTheLogLevelFromTheRegistry()
     {
         Assert.Equal("Informational", RegistryHandler.ReadBaseKey("LogLevel", @"SOFTWARE\IXVEVO\DisplayService"));
         var verbose = Guid.NewGuid().ToString();
@@ -71,7 +71,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job02_Connect_IntroducesTheHostAndItsMonitors_AgainAfterTheServerRestarts()
+    public void Connect_IntroducesTheHostAndItsMonitors_AgainAfterTheServerRestarts()
     {
         fixture.RestartServer();
 
@@ -83,7 +83,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job03_Discovery_ReadsEdidCapabilitiesAndCachesInTheRegistry()
+    public void Discovery_ReadsEdidCapabilitiesAndCachesInTheRegistry()
     {
         var monitors = UnityManager.DisplayModelMakerInstance.MonitorDtoList;
         var v2 = monitors.Single(monitor => monitor.SerialNumber == V2Serial);
@@ -101,7 +101,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job04_FeatureSet_IsAppliedAndAcknowledged()
+    public void FeatureSet_IsAppliedAndAcknowledged()
     {
         var ack = fixture.Send($"set {V2Serial} TV_BRIGHTNESS 70", Ack(AckType.FeatureSet));
 
@@ -111,7 +111,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job05_RawVcpSet_IsAppliedAndAcknowledged()
+    public void RawVcpSet_IsAppliedAndAcknowledged()
     {
         var ack = fixture.Send($"vcpset {V2Serial} 12 33", Ack(AckType.VcpRequest));
 
@@ -123,7 +123,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job06_TheftEnable_LocksTheMonitorAndKeepsStatusAndPin()
+    public void TheftEnable_LocksTheMonitorAndKeepsStatusAndPin()
     {
         var ack = fixture.Send($"theft enable {V2Serial} 12 345 30", Ack(AckType.TheftDeterrent));
 
@@ -134,7 +134,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job07_Toast_IsShownAndAcknowledged()
+    public void Toast_IsShownAndAcknowledged()
     {
         var ack = fixture.Send("toast Monitors will update tonight", Ack(AckType.ClientMessage));
 
@@ -142,7 +142,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job08_FirmwareUpdate_ReportsAStatusPerMonitor()
+    public void FirmwareUpdate_ReportsAStatusPerMonitor()
     {
         var package = Path.GetTempFileName();
         File.WriteAllBytes(package, new byte[256]);
@@ -154,7 +154,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job09_Schedule_CreatesATaskAndSetsTheMonitorHours_DeleteRemovesIt()
+    public void Schedule_CreatesATaskAndSetsTheMonitorHours_DeleteRemovesIt()
     {
         var start = DateTime.Today.AddDays(1).AddHours(8);
         Assert.True(fixture.Server.Execute($"schedule {V2Serial} J9 {start:yyyy-MM-ddTHH:mm} Weekdays PowerOff"));
@@ -171,7 +171,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_FeatureValues_AreReportedAndTheMonitorClockSet()
+    public void FeatureValues_AreReportedAndTheMonitorClockSet()
     {
         var result = fixture.Send("features", Data(DataRequestType.RequestFeatureAndSubFeatureData));
 
@@ -180,7 +180,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job11_StatusRequest_ReportsTheMonitors()
+    public void StatusRequest_ReportsTheMonitors()
     {
         var result = fixture.Send("status", Data(DataRequestType.RequestMonitorStatusUpdate));
 
@@ -188,7 +188,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job12_DisplayChange_MarksAnUnpluggedMonitorAndTellsTheServer()
+    public void DisplayChange_MarksAnUnpluggedMonitorAndTellsTheServer()
     {
         var original = File.ReadAllText(fixture.MonitorsPath);
         var unplugged = XDocument.Parse(original);
@@ -231,7 +231,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job13_SchedulerProgramMessage_SetsTheMonitor()
+    public void SchedulerProgramMessage_SetsTheMonitor()
     {
         var message = new CopyDataStruct { lpData = $"{V2Serial}|{(int)VcpFunction.SubVcpStart}#{(int)SchedulerAction.Sleep}~Weekdays" };
         var pointer = Marshal.AllocHGlobal(Marshal.SizeOf(message));
@@ -251,7 +251,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job14_ScheduledTasks_WarnBeforeRunning_AndExpiredOnesSwitchTheMonitorAndGo()
+    public void ScheduledTasks_WarnBeforeRunning_AndExpiredOnesSwitchTheMonitorAndGo()
     {
         var warnings = new BlockingCollection<SchedulerData>();
         var expired = new BlockingCollection<SchedulerData>();
@@ -277,7 +277,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job15_TheftPinSync_ReappliesTheStoredPin()
+    public void TheftPinSync_ReappliesTheStoredPin()
     {
         fixture.Send($"theft enable {LegacySerial} 21 543 30", Ack(AckType.TheftDeterrent));
         var monitor = fixture.CommandHandler.GetMonitorBySerialnumber(LegacySerial);
@@ -295,7 +295,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job16_StarterTask_IsDeleted()
+    public void StarterTask_IsDeleted()
     {
         var starter = new TaskService().NewTask();
         starter.Actions.Add(new ExecAction("IXVEVO.Landarex.Host.Agent.exe", string.Empty));

@@ -1,5 +1,5 @@
 // Replaces the enums of the maker's IXVEVO.Displays library: the members the agent uses, with the
-// values and joins that shared/gaps.md fixes.
+// values their callers fix; a member with two names in the agent is one value.
 using System;
 using System.ComponentModel;
 
