@@ -1173,18 +1173,18 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         {
 
             var result = 0;
-            var instanceDllManager = UnityManager.DllLoaderInstance.GetClassInstance(isHpDisplay, productNameDescription);
-            if (instanceDllManager == null)
+            var vcpMap = UnityManager.DllLoaderInstance.GetClassInstance(isHpDisplay, productNameDescription);
+            if (vcpMap == null)
             {
                 return result;
             }
             if (isVersion2)
             {
-                result = (int)instanceDllManager.GetVcpFunctionOfByte(vcpByte, subcodeByte);
+                result = (int)vcpMap.GetVcpFunctionOfByte(vcpByte, subcodeByte);
             }
             else
             {
-                result = (int)instanceDllManager.GetVcpFunctionOfByte(vcpByte);
+                result = (int)vcpMap.GetVcpFunctionOfByte(vcpByte);
             }
             return result;
         }
@@ -1192,13 +1192,13 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
         {
 
             var result = 0;
-            var instanceDllManager = UnityManager.DllLoaderInstance.GetClassInstance(isHpDisplay, productNameDescription);
-            if (instanceDllManager == null)
+            var vcpMap = UnityManager.DllLoaderInstance.GetClassInstance(isHpDisplay, productNameDescription);
+            if (vcpMap == null)
             {
                 return result;
             }
 
-            result = (int)instanceDllManager.GetSubVcpFunctionOfByte(subcodeByte, vcpCommand);
+            result = (int)vcpMap.GetSubVcpFunctionOfByte(subcodeByte, vcpCommand);
             return result;
         }
         /// <summary>
@@ -1212,8 +1212,8 @@ namespace IXVEVO.Landarex.Host.Agent.DisplayManager
 
             byte vcpByte = 0;
             byte subVcpByte = 0;
-            var instanceDllManager = UnityManager.DllLoaderInstance.GetClassInstance(isHPDisplay, productNameDescription);
-            instanceDllManager.GetHexValueOfVcpFunction(vcpFunction, ref isFound, ref featureType, ref vcpByte,
+            var vcpMap = UnityManager.DllLoaderInstance.GetClassInstance(isHPDisplay, productNameDescription);
+            vcpMap.GetHexValueOfVcpFunction(vcpFunction, ref isFound, ref featureType, ref vcpByte,
                 ref subVcpByte);
             return featureType;
         }
