@@ -430,7 +430,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
             {
                 PacketId = 2,
                 CommandType = CommandType.CommFromHostToServer,
-                Version = Helpers.Constants.InitPacketHeaderVersion
+                Version = 1
             };
 
             var returnPacket = new List<byte>();
@@ -466,7 +466,7 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
             {
                 PacketId = 2,
                 CommandType = CommandType.DataResult,
-                Version = Helpers.Constants.InitPacketHeaderVersion
+                Version = 1
             };
 
             var returnPacket = new List<byte>();
@@ -541,9 +541,9 @@ namespace IXVEVO.Landarex.Host.Agent.Communication
                 {
                     var headerPacket = new HeaderPacket
                     {
-                        PacketId = Helpers.Constants.InitPacketHeaderId,
+                        PacketId = 1,
                         CommandType = CommandType.DataResult,
-                        Version = Helpers.Constants.InitPacketHeaderVersion
+                        Version = 1
                     };
 
                     var packetParserEngine = new PacketParserEngine { DataResult = new DataResult { RequestType = DataRequestType.RequestFeatureAndSubFeatureData, FeatureValues = featureValueDtOs } };
