@@ -157,17 +157,17 @@ public class JobTests
     public void Schedule_CreatesATaskAndSetsTheMonitorHours_DeleteRemovesIt()
     {
         var start = DateTime.Today.AddDays(1).AddHours(8);
-        Assert.True(fixture.Server.Execute($"schedule {V2Serial} J9 {start:yyyy-MM-ddTHH:mm} Weekdays PowerOff"));
-        WaitUntil(() => FindTask("DisplayServiceTask_J9") != null);
+        Assert.True(fixture.Server.Execute($"schedule {V2Serial} Hours {start:yyyy-MM-ddTHH:mm} Weekdays PowerOff"));
+        WaitUntil(() => FindTask("DisplayServiceTask_Hours") != null);
 
-        var task = FindTask("DisplayServiceTask_J9");
+        var task = FindTask("DisplayServiceTask_Hours");
         Assert.False(task.Enabled);
         Assert.Equal($"{V2Serial}|{(int)VcpFunction.SubVcpStart}#{(int)SchedulerAction.PowerOff}~Weekdays", ((ExecAction)task.Definition.Actions.Single()).Arguments);
         Assert.Equal((int)SubVcpFunction.POWER_OFF_HOURS_970, ReadVcp(V2Serial, VcpFunction.POWER_OFF_HOUR));
         Assert.Equal(8, ReadVcp(V2Serial, VcpFunction.POWER_OFF_HOUR_SET_TIME));
 
-        Assert.True(fixture.Server.Execute("unschedule J9"));
-        WaitUntil(() => FindTask("DisplayServiceTask_J9") == null);
+        Assert.True(fixture.Server.Execute("unschedule Hours"));
+        WaitUntil(() => FindTask("DisplayServiceTask_Hours") == null);
     }
 
     [Fact]
@@ -255,13 +255,13 @@ public class JobTests
     {
         var warnings = new BlockingCollection<SchedulerData>();
         var expired = new BlockingCollection<SchedulerData>();
-        UnityManager.SchedulerHandlerInstance.InitializeSchedulerTimeNotification(300, "DisplayServiceTask_J14");
+        UnityManager.SchedulerHandlerInstance.InitializeSchedulerTimeNotification(300, "DisplayServiceTask_Warn");
         UnityManager.SchedulerHandlerInstance.OnSchedulerMonitorOffNotified += warnings.Add;
         UnityManager.SchedulerHandlerInstance.OnSchedulerExpired += expired.Add;
 
         var soon = DateTime.Now.AddMinutes(2);
-        Assert.True(fixture.Server.Execute($"schedule {LegacySerial} J14a {soon:yyyy-MM-ddTHH:mm} Weekly PowerOff"));
-        Assert.True(fixture.Server.Execute($"schedule {V2Serial} J14b {soon:yyyy-MM-ddTHH:mm} Weekly Sleep"));
+        Assert.True(fixture.Server.Execute($"schedule {LegacySerial} Warn-off {soon:yyyy-MM-ddTHH:mm} Weekly PowerOff"));
+        Assert.True(fixture.Server.Execute($"schedule {V2Serial} Warn-sleep {soon:yyyy-MM-ddTHH:mm} Weekly Sleep"));
 
         Assert.True(warnings.TryTake(out var warning, 20000));
         Assert.Equal((LegacySerial, SubVcpFunction.MonitorOn), (warning.SerialNumber, warning.SchedulerMode));
@@ -273,7 +273,7 @@ public class JobTests
         UnityManager.SchedulerHandlerInstance.DeleteSchedulerWithName(done.SchedulerName);
         Assert.Equal((int)VcpAction.MonitorOff, ReadVcp(V2Serial, VcpFunction.POWER_MODE_GET_SET));
         Assert.Null(FindTask(done.SchedulerName));
-        UnityManager.SchedulerHandlerInstance.DeleteScheduler("J14a");
+        UnityManager.SchedulerHandlerInstance.DeleteScheduler("Warn-off");
     }
 
     [Fact]
