@@ -101,11 +101,11 @@ namespace IXVEVO.Landarex.Host.Agent
                         // A monitor gets a PIN only when its registry entry exists and its
                         // TheftStatus equals the description of TheftDeterrentAction.Enabled;
                         // every other case is only logged.
-                        var result = RegistryHandler.Read(monitorData.SerialNumber, "TheftStatus", Constants.LogRegPath + @"\" + Constants.Displays);
+                        var result = RegistryHandler.Read(monitorData.SerialNumber, "TheftStatus", Constants.AppRegPath);
 
                         if (GetDescriptor.GetDescription(TheftDeterrentAction.Enabled) == result)
                         {
-                            var theftPin = RegistryHandler.Read(monitorData?.SerialNumber, "TheftPin", Constants.LogRegPath + @"\" + Constants.Displays);
+                            var theftPin = RegistryHandler.Read(monitorData?.SerialNumber, "TheftPin", Constants.AppRegPath);
 
 
                             if (!string.IsNullOrEmpty(theftPin))
